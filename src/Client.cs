@@ -175,10 +175,10 @@ public abstract class HaDevice : ReflectedAttributeDriverEntity
             IsReady = isOnline;
         }
 
-        [EntityProperty(Id = "onlineIndicator:isOnline", Type = DriverEntityValueType.Bool)]
+        [EntityProperty(Id = "onlineIndicator:isOnline", Type = DriverEntityValueType.Boolean)]
         public bool IsOnline { get; internal set; }
 
-        [EntityProperty(Id = "readyIndicator:isReady", Type = DriverEntityValueType.Bool)]
+        [EntityProperty(Id = "readyIndicator:isReady", Type = DriverEntityValueType.Boolean)]
         public bool IsReady { get; internal set; }
     }
 

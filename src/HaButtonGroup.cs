@@ -24,7 +24,7 @@ public class HaButtonGroup : HaGroup
     public HaButtonGroup(string controllerId, string name,
         System.Func<System.Collections.Generic.IList<string>, string, bool> send,
         string uiDefinitionPath, Crestron.DeviceDrivers.SDK.IComponentLogger logger)
-        : base(controllerId, HaGroup.GroupKind.Buttons, name, send,
+        : base(controllerId, GroupKind.Buttons, name, send,
                uiDefinitionPath, logger, "icGenericDeviceOn") { }
 
     /// <summary>All 30 slots always: member in slot, otherwise blanked/hidden.</summary>

@@ -598,7 +598,7 @@ public class HaClimate : HaMemberDevice, IHasCapabilities
             {
                 // Re-pushing the same values makes the panel redraw dials the user dragged past a
                 // limit.
-                _ui.Repush("setpointHeat", "setpointCool", "setpointAuto");
+                _ui.Repush(new[] { "setpointHeat", "setpointCool", "setpointAuto" });
             }
         }
         SetStatus(StatusText());

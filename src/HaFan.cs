@@ -436,11 +436,11 @@ public class HaFan : HaMemberDevice, IHasCapabilities
 
     private void RegisterSetters()
     {
-        _ui.AddSetter("isOn", DriverEntityValueType.Bool, delegate (DriverEntityValue v) { SetOn(RuntimeUi.BoolArg(v)); });
+        _ui.AddSetter("isOn", DriverEntityValueType.Boolean, delegate (DriverEntityValue v) { SetOn(RuntimeUi.BoolArg(v)); });
         _ui.AddSetter("percentage", DriverEntityValueType.Number, delegate (DriverEntityValue v) { SetPercentage(RuntimeUi.NumberArg(v)); });
         for (int n = 2; n <= MaxSegments; n++)
             _ui.AddSetter("speed" + n, DriverEntityValueType.String, delegate (DriverEntityValue v) { SetSegment(SegmentArg(v)); });
-        _ui.AddSetter("oscillating", DriverEntityValueType.Bool, delegate (DriverEntityValue v)
+        _ui.AddSetter("oscillating", DriverEntityValueType.Boolean, delegate (DriverEntityValue v)
         {
             var data = new JObject();
             data["oscillating"] = RuntimeUi.BoolArg(v);

@@ -98,7 +98,7 @@ public class HaHumidifier : HaMemberDevice, IHasCapabilities
 
         // Sends after 0.7 seconds once the slider stops.
         _ui.AddSetter("targetHumidity", DriverEntityValueType.Number, v => SetTarget(RuntimeUi.NumberArg(v)));
-        _ui.AddSetter("mode", DriverEntityValueType.Text, v => SetMode(RuntimeUi.TextArg(v)));
+        _ui.AddSetter("mode", DriverEntityValueType.String, v => SetMode(RuntimeUi.TextArg(v)));
 
         _ui.AddNumberAction("setHumidity", "Set humidity", "Humidity", _minHumidity, _maxHumidity, 1,
             v => SetNumber("set_humidity", "humidity", Math.Round(v)));

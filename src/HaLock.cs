@@ -47,6 +47,9 @@ public class HaLock : HaDevice
             _battery = new BatteryMembers();
             RegisterObjectWithAttributes(_battery);
         }
+        // A level on the lock's own first state keeps its battery and shows from discovery on.
+        _ownBattery = OwnBatteryLevel(initialState).HasValue;
+        SetBattery(OwnBatteryLevel(initialState));
         _canOpen = canOpen;
         _openInHa = canOpen;
         if (canOpen)
@@ -309,10 +312,10 @@ public class HaLock : HaDevice
         // With no level the last clamped level stays, so the level property isn't reset to 0 when
         // HA goes unknown.
         long clamped = level.HasValue ? System.Math.Max(0L, System.Math.Min(100L, level.Value)) : _battery.Level;
-        // Bands: 0..5 Critical, 6..15 Low, 16..100 OK; e.g. 15 gives Low, 16 gives OK.
+        // Bands: 0..5 Critical, 6..15 Low, 16..100 Good; e.g. 15 gives Low, 16 gives Good.
         Definitions.BatteryInformationBatteryState state = !level.HasValue ? Definitions.BatteryInformationBatteryState.Unknown
             : clamped <= CriticalPercent ? Definitions.BatteryInformationBatteryState.Critical
-            : clamped <= LowPercent ? Definitions.BatteryInformationBatteryState.Low : Definitions.BatteryInformationBatteryState.OK;
+            : clamped <= LowPercent ? Definitions.BatteryInformationBatteryState.Low : Definitions.BatteryInformationBatteryState.Good;
         if (_battery.Level != clamped)
         {
             _battery.Level = clamped;

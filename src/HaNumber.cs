@@ -88,8 +88,8 @@ public class HaNumber : HaMemberDevice, IHasCapabilities
         _ui.AddText("valueText", "");                        // The segment-LED value
         _ui.AddNumber("percent", 0, 100, 1, 0);              // The gauge
         _ui.AddBool("isAboveMin", false);                    // The switch
-        _ui.AddSetter("percent", DriverEntityValueType.UDouble, v => SetPercent(RuntimeUi.NumberArg(v)));
-        _ui.AddSetter("isAboveMin", DriverEntityValueType.UBool, v => SetOn(RuntimeUi.BoolArg(v)));
+        _ui.AddSetter("percent", DriverEntityValueType.Number, v => SetPercent(RuntimeUi.NumberArg(v)));
+        _ui.AddSetter("isAboveMin", DriverEntityValueType.Boolean, v => SetOn(RuntimeUi.BoolArg(v)));
         _ui.AddNumberAction("setValue", "Set value", _unit.Length > 0 ? "Value (" + _unit + ")" : "Value",
                             _min, _max, _step, delegate(double v) { SetValue(v); });
 

@@ -91,9 +91,9 @@ public class HaNumberGroup : HaGroup
         // Copied to a local so each setter keeps its own row index rather than the loop's last
         // value.
         int row = i;
-        _ui.AddSetter("number" + n + "On", DriverEntityValueType.UBool,
+        _ui.AddSetter("number" + n + "On", DriverEntityValueType.Boolean,
                       v => RowCommand(row, delegate(HaNumber number) { number.SetOn(RuntimeUi.BoolArg(v)); }));
-        _ui.AddSetter("number" + n + "Percent", DriverEntityValueType.UDouble,
+        _ui.AddSetter("number" + n + "Percent", DriverEntityValueType.Number,
                       v => RowCommand(row, delegate(HaNumber number) { number.SetPercent(RuntimeUi.NumberArg(v)); }));
     }
 

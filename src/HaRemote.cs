@@ -77,7 +77,7 @@ public class HaRemote : HaMemberDevice, IHasCapabilities
             int index = i;                                   // One command per page button
             _ui.AddPageCommand("activity" + n, delegate() { StartActivity(index); });
         }
-        _ui.AddSetter("isOn", DriverEntityValueType.UBool, v => SetOn(RuntimeUi.BoolArg(v)));
+        _ui.AddSetter("isOn", DriverEntityValueType.Boolean, v => SetOn(RuntimeUi.BoolArg(v)));
 
         var activityChoices = new List<KeyValuePair<string, string>>();
         foreach (string activity in _activities)

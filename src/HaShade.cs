@@ -85,9 +85,9 @@ public class HaShade : HaMemberDevice, IHasCapabilities
         _recheck = new RestartableTimer(RecheckMs, PushWritable);
 
         _ui.AddText("positionText", "");
-        _ui.AddNumber("position", 0, 100, 1);
+        _ui.AddNumber("position", 0, 100, 1, 0);
         _ui.AddBool("isOpen", false);
-        _ui.AddSetter("position", DriverEntityValueType.Integer,
+        _ui.AddSetter("position", DriverEntityValueType.Number,
             v => SetPosition(RuntimeUi.NumberArg(v)));
         _ui.AddSetter("isOpen", DriverEntityValueType.Boolean,
             v => SetOpen(RuntimeUi.BoolArg(v)));

@@ -227,7 +227,7 @@ public class HaShadeGroup : HaGroup
         _writableIds.Add(slot + "Percent");
         // Each setter captures its own slot index i, so it always acts on that slot's current
         // member.
-        _ui.AddSetter(slot + "On", DriverEntityValueType.Bool,
+        _ui.AddSetter(slot + "On", DriverEntityValueType.Boolean,
             v => SliderCommand(i, valve => valve.SetOpen(RuntimeUi.BoolArg(v))));
         _ui.AddSetter(slot + "Percent", DriverEntityValueType.Number,
             v => SliderCommand(i, valve => valve.SetPosition(RuntimeUi.NumberArg(v))));

@@ -123,12 +123,12 @@ public class HaWaterHeater : HaMemberDevice, IHasCapabilities
         _ui.AddBool("awayMode", false);
         _ui.AddBool("hasAwayMode", (_features & FeatureAwayMode) != 0);
 
-        _ui.AddSetter("setpointHeat", DriverEntityValueType.NUMBER, v => SetTarget(RuntimeUi.NumberArg(v)));
-        _ui.AddSetter("setpointCool", DriverEntityValueType.NUMBER, v => { });
-        _ui.AddSetter("setpointAuto", DriverEntityValueType.NUMBER, v => { });
-        _ui.AddSetter("isOn", DriverEntityValueType.BOOLEAN, v => SetOn(RuntimeUi.BoolArg(v)));
-        _ui.AddSetter("operationMode", DriverEntityValueType.STRING, v => SetMode(RuntimeUi.TextArg(v)));
-        _ui.AddSetter("awayMode", DriverEntityValueType.BOOLEAN, v => SetAway(RuntimeUi.BoolArg(v)));
+        _ui.AddSetter("setpointHeat", DriverEntityValueType.Number, v => SetTarget(RuntimeUi.NumberArg(v)));
+        _ui.AddSetter("setpointCool", DriverEntityValueType.Number, v => { });
+        _ui.AddSetter("setpointAuto", DriverEntityValueType.Number, v => { });
+        _ui.AddSetter("isOn", DriverEntityValueType.Boolean, v => SetOn(RuntimeUi.BoolArg(v)));
+        _ui.AddSetter("operationMode", DriverEntityValueType.String, v => SetMode(RuntimeUi.TextArg(v)));
+        _ui.AddSetter("awayMode", DriverEntityValueType.Boolean, v => SetAway(RuntimeUi.BoolArg(v)));
 
         RegisterActions();
 
@@ -387,7 +387,7 @@ public class HaWaterHeater : HaMemberDevice, IHasCapabilities
             // dial is moved to match.
             if (sent != value.Value && !_ui.PushNumber("setpointHeat", sent))
             {
-                _ui.Repush("setpointHeat");
+                _ui.Repush(new[] { "setpointHeat" });
             }
         }
     }

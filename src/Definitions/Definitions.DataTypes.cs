@@ -105,6 +105,22 @@ namespace Definitions
         Moving
     }
 
+    /// <summary>The category a managed device is filed under in the host.</summary>
+    [EntityDataType(Id = "platform:DeviceUxCategory")]
+    public enum DeviceUxCategory
+    {
+        Other,
+        Light,
+        Shade,
+        Lock,
+        GarageDoor,
+        Hvac,
+        Fan,
+        Outlet,
+        Sensor,
+        Vacuum
+    }
+
     /// <summary>The platform:ManagedDevice data type.</summary>
     [EntityDataType(Id = "platform:ManagedDevice")]
     public class PlatformManagedDevice

@@ -114,7 +114,7 @@ namespace GalmeVia.Platform.HomeAssistant
 
             // Copied so each setter lambda keeps its own row index rather than the loop variable.
             int row = i;
-            _ui.AddSetter(p + "On", DriverEntityValueType.Bool,
+            _ui.AddSetter(p + "On", DriverEntityValueType.Boolean,
                 v => RowCommand(row, fan => fan.SetOn(RuntimeUi.BoolArg(v))));
             _ui.AddSetter(p + "Percentage", DriverEntityValueType.Number,
                 v => RowCommand(row, fan => { fan.SetPercentage(RuntimeUi.NumberArg(v)); return true; }));

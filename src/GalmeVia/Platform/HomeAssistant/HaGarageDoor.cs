@@ -6,7 +6,7 @@ namespace GalmeVia.Platform.HomeAssistant
 {
     /// <summary>
     /// A garage door or a gate (Home Assistant cover with device_class garage or gate): an entry with open, close and toggle
-    /// commands and a state (Closed, Opening, Open, Closing, stopped in motion). The two kinds share this class: the driver
+    /// commands and a state (Closed, Opening, Open, Closing, partly open). The two kinds share this class: the driver
     /// model name and the saved kind follow the entity.
     /// </summary>
     public class HaGarageDoor : HaDevice
@@ -82,12 +82,12 @@ namespace GalmeVia.Platform.HomeAssistant
                     return Definitions.EntryState.Closed;
                 case "open":
                 {
-                    // An open cover with a position part way between 0 and 100 has stopped in motion.
+                    // An open cover with a position part way between 0 and 100 is partly open.
                     int? position = state.CurrentPosition;
                     // Position 0 or 100, or none reported, counts as fully open; for example 40
-                    // reads as stopped in motion.
+                    // reads as partly open.
                     return position.HasValue && position.Value > 0 && position.Value < 100
-                        ? Definitions.EntryState.StoppedInMotion
+                        ? Definitions.EntryState.PartiallyOpen
                         : Definitions.EntryState.Open;
                 }
                 case "opening":
