@@ -17,8 +17,8 @@ using Xunit;
 public sealed class Harness : IDisposable, IDriverLogger, IComponentLogger
 {
     public const string Token = "test-token";
-    private static readonly object ConsoleLock = new object();
     private readonly TextWriter _console;
+    private readonly TextWriter _error;
     private readonly LineWriter _log;
     private readonly List<string> _changes = new List<string>();
 
@@ -33,8 +33,10 @@ public sealed class Harness : IDisposable, IDriverLogger, IComponentLogger
         Server = new HaServer(statesPath ?? Path.Combine(AppContext.BaseDirectory, "sample-states.json"), Token);
         Port = Server.Start(0);
         _console = Console.Out;
-        _log = new LineWriter(_console);
+        _error = Console.Error;
+        _log = new LineWriter();
         Console.SetOut(_log);
+        Console.SetError(_log);
         Controller = new EntryPoint().CreateDriverControllerInstance(
             new DriverControllerCreationArgs(DriverId, AppContext.BaseDirectory, this));
         Controller.ValuesChanged += (s, e) =>
@@ -121,6 +123,7 @@ public sealed class Harness : IDisposable, IDriverLogger, IComponentLogger
         try { Controller.Dispose(); } catch { }
         Server.Stop();
         Console.SetOut(_console);
+        Console.SetError(_error);
         foreach (var file in Directory.GetFiles("/nvram", "HomeAssistant_" + DriverId + "_*"))
             File.Delete(file);
     }
@@ -131,14 +134,11 @@ public sealed class Harness : IDisposable, IDriverLogger, IComponentLogger
 
     public void Debug(string format, params object[] args) { }
 
-    // Keeps every console line the driver writes, and passes it on.
+    // Keeps every console line the driver writes.
     private sealed class LineWriter : TextWriter
     {
-        private readonly TextWriter _inner;
         private readonly List<string> _lines = new List<string>();
         private readonly StringBuilder _current = new StringBuilder();
-
-        public LineWriter(TextWriter inner) { _inner = inner; }
 
         public override Encoding Encoding { get { return Encoding.UTF8; } }
 

@@ -34,6 +34,7 @@ public sealed class HaServer
     private sealed class Conn
     {
         public WebSocket Ws;
+        public HttpListenerContext Ctx;
         public bool Authed;
         public int StateSub = -1;
         public readonly Dictionary<string, int> TodoSubs = new Dictionary<string, int>();
@@ -167,7 +168,7 @@ public sealed class HaServer
         WebSocket ws;
         try { ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket; }
         catch (Exception) { return; }
-        Conn conn = new Conn { Ws = ws };
+        Conn conn = new Conn { Ws = ws, Ctx = ctx };
         lock (_lock) { _conns.Add(conn); }
         try
         {
@@ -389,7 +390,7 @@ public sealed class HaServer
     {
         List<Conn> conns;
         lock (_lock) { conns = new List<Conn>(_conns); }
-        foreach (Conn c in conns) c.Ws.Abort();
+        foreach (Conn c in conns) { c.Ws.Abort(); c.Ctx.Response.Abort(); }
     }
 
     private static void Result(Conn c, int id, JToken result)
