@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
-using Crestron.DeviceDrivers.SDK.EntityModel;
 using Newtonsoft.Json.Linq;
 
 /// <summary>
