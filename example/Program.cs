@@ -47,7 +47,7 @@ public static class Program
         _controller.ValuesChanged += (s, e) => Safe(() =>
         {
             foreach (KeyValuePair<string, DriverEntityValue?> pair in e.Values)
-                Console.WriteLine(e.ControllerId + " " + pair.Key + " = " + Text(pair.Value));
+                Console.WriteLine(e.ControllerId + " " + pair.Key + " = " + Text(pair.Key, pair.Value));
         });
         _controller.EventRaised += (s, e) => Safe(() => Console.WriteLine("event " + e.ControllerId + " " + e.Event.Id));
         _controller.StatusChanged += (s, e) => Safe(() => Console.WriteLine("status " + e.ControllerId + " " + e.Status));
@@ -110,12 +110,7 @@ public static class Program
                 break;
             case "state":
                 foreach (KeyValuePair<string, DriverEntityValue?> pair in _controller.GetState(id).Values.OrderBy(p => p.Key, StringComparer.Ordinal))
-                {
-                    string value = pair.Key == "extension:uiDefinition" && pair.Value.HasValue
-                        ? "(" + pair.Value.Value.ToString().Length + " characters)"
-                        : Text(pair.Value);
-                    Console.WriteLine(pair.Key + " = " + value);
-                }
+                    Console.WriteLine(pair.Key + " = " + Text(pair.Key, pair.Value));
                 break;
             case "do":
                 Dictionary<string, DriverEntityValue> args = new Dictionary<string, DriverEntityValue>();
@@ -205,9 +200,12 @@ public static class Program
         return new DriverEntityValue(text);
     }
 
-    private static string Text(DriverEntityValue? value)
+    // The UI definition's long text is shown by its length only.
+    private static string Text(string propertyId, DriverEntityValue? value)
     {
-        return value.HasValue ? value.Value.ToString() : "(none)";
+        if (!value.HasValue) return "(none)";
+        string text = value.Value.ToString();
+        return propertyId == "extension:uiDefinition" ? "(" + text.Length + " characters)" : text;
     }
 
     private static void PrintErrors(IDictionary<string, string> errors)
