@@ -1,5 +1,5 @@
 // Stand-in for a Home Assistant server's WebSocket API, on 127.0.0.1 only, to run the driver against in tests.
-// States come from a JSON file; stdin (or Command) changes them: state / remove / items / drop.
+// States come from a JSON file; stdin (or Command) changes them: state / remove / items / drop / starting.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,6 +29,9 @@ public sealed class HaServer
 
     /// <summary>Raised for every printed line: each message received except pings, call_service in its short form</summary>
     public event Action<string> Received;
+
+    /// <summary>While true, get_config answers state NOT_RUNNING (Home Assistant still starting)</summary>
+    public bool Starting { get; set; }
 
     // One client connection. Authed, StateSub and TodoSubs are guarded by the server's _lock
     private sealed class Conn
@@ -116,7 +119,7 @@ public sealed class HaServer
         DropConnections();
     }
 
-    /// <summary>One stdin command: state ID STATE [ATTRIBUTES JSON] | remove ID | items TODO_ID ITEMS_JSON | drop</summary>
+    /// <summary>One stdin command: state ID STATE [ATTRIBUTES JSON] | remove ID | items TODO_ID ITEMS_JSON | drop | starting on|off</summary>
     public void Command(string line)
     {
         string[] p = line.Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
@@ -140,6 +143,9 @@ public sealed class HaServer
                 break;
             case "drop":
                 DropConnections();
+                break;
+            case "starting":
+                Starting = rest.Length < 1 || rest[0] != "off";
                 break;
             default:
                 throw new ArgumentException("unknown command: " + line);
@@ -248,7 +254,7 @@ public sealed class HaServer
                 Result(c, id, null);
                 break;
             case "get_config":
-                lock (_lock) { Result(c, id, new JObject { ["state"] = "RUNNING", ["unit_system"] = _unitSystem.DeepClone(), ["version"] = Version }); }
+                lock (_lock) { Result(c, id, new JObject { ["state"] = Starting ? "NOT_RUNNING" : "RUNNING", ["unit_system"] = _unitSystem.DeepClone(), ["version"] = Version }); }
                 break;
             case "config/entity_registry/list_for_display":
                 JArray entities = new JArray();
