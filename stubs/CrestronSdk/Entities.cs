@@ -359,15 +359,18 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public DriverEntityCommandDefinition Definition { get; private set; }
         public DriverEntityCommandMetadata Metadata { get; private set; }
 
-        // Only the arguments named in parameterIds are handed through.
+        // Only the arguments named in parameterIds are handed through; one declared as text is handed over as text.
         internal override void Run(IDictionary<string, DriverEntityValue> args, Action<DriverEntityCommandResult> done)
         {
             Dictionary<string, DriverEntityValue> passed = new Dictionary<string, DriverEntityValue>();
             foreach (string id in _parameterIds)
             {
                 DriverEntityValue value;
+                DriverEntityParameterDefinition parameter;
                 if (args.TryGetValue(id, out value))
-                    passed[id] = value;
+                    passed[id] = value.ValueType != DriverEntityValueType.String && Definition.Parameters != null
+                        && Definition.Parameters.TryGetValue(id, out parameter) && parameter.Type != null
+                        && parameter.Type.Type == DriverEntityValueType.String ? new DriverEntityValue(value.ToString()) : value;
             }
             _execute(Id, Owner, passed, null, done);
         }
