@@ -446,7 +446,7 @@ public class HaConnection
         try
         {
             JToken token;
-            using (var reader = new JsonTextReader(new StreamReader(new MemoryStream(data, 0, count, false), Encoding.UTF8)))
+            using (var reader = new JsonTextReader(new StreamReader(new MemoryStream(data, 0, count, false), Encoding.UTF8)) { DateParseHandling = DateParseHandling.None })
             {
                 token = JToken.ReadFrom(reader);
             }
