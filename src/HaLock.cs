@@ -39,6 +39,10 @@ public class HaLock : HaDevice
         // registration; no last lock event is made until a later flip.
         _members = new LockMembers(this, StateOf(initialState));
         RegisterObjectWithAttributes(_members);
+        // The discovery state seeds the last end state and the code format, as a first HA update would.
+        if (_members.State == Definitions.LockState.Locked || _members.State == Definitions.LockState.Unlocked) _lastEnd = _members.State;
+        string format = HaAttributes.TextOf(initialState != null ? initialState.Attributes : null, "code_format");
+        _codeFormat = string.IsNullOrEmpty(format) ? null : format;
         _batteryInHa = hasBattery;
         if (hasBattery)
         {
