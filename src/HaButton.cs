@@ -62,8 +62,6 @@ public class HaButton : HaMemberDevice
         _domain = entityId.Substring(0, entityId.IndexOf('.'));
 
         Status = StatusOf(initialState);
-        // The discovery state is the first marker seen, so the first press after it counts.
-        if (initialState != null && initialState.State != null && initialState.State != "unavailable") _lastMarker = PressMarker(initialState);
         TileIcon = _domain == SceneDomain ? "icScenesRegular"
             : _domain == ScriptDomain || _domain == AutomationDomain ? "icPlay" : Icon;
 

@@ -39,10 +39,6 @@ public class HaLock : HaDevice
         // registration; no last lock event is made until a later flip.
         _members = new LockMembers(this, StateOf(initialState));
         RegisterObjectWithAttributes(_members);
-        // The discovery state seeds the last end state and the code format, as a first HA update would.
-        if (_members.State == Definitions.LockState.Locked || _members.State == Definitions.LockState.Unlocked) _lastEnd = _members.State;
-        string format = HaAttributes.TextOf(initialState != null ? initialState.Attributes : null, "code_format");
-        _codeFormat = string.IsNullOrEmpty(format) ? null : format;
         _batteryInHa = hasBattery;
         if (hasBattery)
         {
@@ -51,9 +47,6 @@ public class HaLock : HaDevice
             _battery = new BatteryMembers();
             RegisterObjectWithAttributes(_battery);
         }
-        // A level on the lock's own first state keeps its battery and shows from discovery on.
-        _ownBattery = OwnBatteryLevel(initialState).HasValue;
-        SetBattery(OwnBatteryLevel(initialState));
         _canOpen = canOpen;
         _openInHa = canOpen;
         if (canOpen)

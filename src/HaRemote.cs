@@ -89,8 +89,6 @@ public class HaRemote : HaMemberDevice, IHasCapabilities
 
         DeclareEvent(TurnedOnEvent, "Turned on");
         DeclareEvent(TurnedOffEvent, "Turned off");
-        // The discovery state is the first end state seen, so the first flip after it raises its event.
-        NoteEndState(initialState, true, "on", "off", TurnedOnEvent, TurnedOffEvent);
 
         Status = StatusOf(initialState);                     // "On · Watch TV" while it runs one
         TileIcon = IconOf(initialState);

@@ -48,8 +48,6 @@ public class HaSwitch : HaMemberDevice
         TileIcon = IconFor(IsOn);
         DeclareEvent(TurnedOnEvent, "Turned on");
         DeclareEvent(TurnedOffEvent, "Turned off");
-        // The discovery state is the first end state seen, so the first flip after it raises its event.
-        NoteEndState(initialState, true, "on", "off", TurnedOnEvent, TurnedOffEvent);
     }
 
     public override GroupKind GroupKind { get { return IsSiren ? GroupKind.Sirens : GroupKind.Switches; } }

@@ -25,8 +25,6 @@ public class HaVacuum : HaMemberDevice
         TileIcon = IconOf(initialState);
         DeclareEvent(StartedEvent, "Started cleaning");
         DeclareEvent(DockedEvent, "Docked");
-        // The discovery state is the first end state seen, so the first flip after it raises its event.
-        NoteEndState(initialState, true, "cleaning", "docked", StartedEvent, DockedEvent);
     }
 
     public override GroupKind GroupKind => GroupKind.Vacuums;

@@ -1095,6 +1095,8 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 					_devices[controllerId] = NewDevice(state.FriendlyName, device);
 					changed = true;
 					if (fromHa) Log.Info("Added " + state.EntityId + " (" + state.FriendlyName + ", " + Describe(device) + ")");
+					// The discovery state is the first state a new device sees from Home Assistant.
+					if (fromHa) device.Update(state, true);
 					continue;
 				}
 

@@ -78,11 +78,11 @@ public class DevicesPart2Tests
             Runs(h, id, "close", "cover.close_cover cover.living_room_shade {}");
             Runs(h, id, "stop", "cover.stop_cover cover.living_room_shade {}");
             HasPage(h, id, "Shade.xml");
-            // The first end state seen only seeds; a state between two equal end states raises nothing.
+            // The discovery state (open) is the first end state; a state between two equal end states raises nothing.
             foreach (string state in new[] { "closed", "opening", "closed", "open", "closed" })
                 State(h, "cover.living_room_shade", state);
-            h.Until(() => Events(h, id).Length == 2, "two events");
-            Assert.Equal(new[] { "opened", "closed" }, Events(h, id));
+            h.Until(() => Events(h, id).Length == 3, "three events");
+            Assert.Equal(new[] { "closed", "opened", "closed" }, Events(h, id));
             Assert.Equal("Closed", h.Value(id, "status"));
             Assert.Equal("icShadesClosed", h.Value(id, "tileIcon"));
         }
@@ -432,19 +432,19 @@ public class DevicesPart2Tests
             h.Until(() => h.Value(door, "status") == "Open", "Open");
             Assert.Equal("22.5 °C", h.Value(temp, "status"));
             h.Until(() => h.Value(temp, "status") == "23.9 °C", "the trailing value", 4000);
-            // The first end state seen only seeds; a zone counts as away.
+            // The discovery state is the first end state seen; a zone counts as away.
             State(h, "binary_sensor.front_door_contact", "off");
             State(h, "binary_sensor.front_door_contact", "on");
             State(h, "person.alex", "Work");
             State(h, "person.alex", "home");
             h.Until(() => Events(h, "ha_person_alex").Length == 1, "arrived");
             Assert.Equal(new[] { "becameOn" }, Events(h, "ha_person_alex"));
-            Assert.Equal(new[] { "becameOff", "becameOn" }, Events(h, door));
+            Assert.Equal(new[] { "becameOn", "becameOff", "becameOn" }, Events(h, door));
 
-            // An event entity: the first stamp seen only seeds, a new one raises its events, the same one again
+            // An event entity: the discovery stamp only seeds, a new one raises its events, the same one again
             // only after unknown.
             const string bell = "ha_event_front_doorbell";
-            foreach (string state in new[] { "2024-06-01T09:20:00.000+00:00", "2024-06-01T09:25:00.000+00:00",
+            foreach (string state in new[] { "2024-06-01T09:25:00.000+00:00",
                 "2024-06-01T09:25:00.000+00:00 {'event_type':'ring'}", "unknown", "2024-06-01T09:25:00.000+00:00" })
                 State(h, "event.front_doorbell", state);
             h.Until(() => Events(h, bell).Length == 4, "two rings");
