@@ -170,6 +170,8 @@ public class PlatformTests
         {
             h.Configure("127.0.0.1", DeadPort(), Harness.Token);
             h.Until(() => h.Controller.ControllerIds.Contains("ha_switchgroup_kitchen"), "the restored devices and groups");
+            // The restored devices are published first, then set offline until Home Assistant is connected.
+            h.Until(() => h.Logged("saved devices offline until Home Assistant is connected"), "offline");
             Assert.Equal("false", h.Value("ha_switch_coffee_machine", "onlineIndicator:isOnline"));
             Assert.Equal("false", h.Value("ha_light_desk", "onlineIndicator:isOnline"));
             Assert.Contains("\"minimum\":2700.0", h.Value("ha_light_desk", "lightColorTemperature:range"));

@@ -376,20 +376,39 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         }
     }
 
-    // Command "extension:doCommand" - runs another command of the same entity.
-    // Arguments: "command" (string, the id of the command to run); all other arguments are passed to that command
-    // unchanged, e.g. { command: "selectNOption", option: "Eco" } runs selectNOption(option: "Eco").
-    // The result is that command's result; an unknown command throws UnknownEntityCommandException (a failed result).
-    public class ExtensionDoCommandExecutor : EntityCommandInstance
+    // The two extension commands: each finds another command of the same entity through GetCommand and runs it.
+    public abstract class ExtensionCommandExecutor : EntityCommandInstance
     {
         private readonly Func<string, EntityCommandInstance> _getCommand;
         private readonly IComponentLogger _logger;
 
-        public ExtensionDoCommandExecutor(Func<string, EntityCommandInstance> getCommand, IComponentLogger logger)
-            : base("extension:doCommand")
+        protected ExtensionCommandExecutor(string id, Func<string, EntityCommandInstance> getCommand, IComponentLogger logger)
+            : base(id)
         {
             _getCommand = getCommand;
             _logger = logger;
+        }
+
+        // Runs the command commandId with args; an unknown command throws UnknownEntityCommandException (a failed result).
+        protected void RunCommand(string commandId, IDictionary<string, DriverEntityValue> args, Action<DriverEntityCommandResult> done)
+        {
+            EntityCommandInstance command = _getCommand(commandId);
+            if (command == null)
+                throw new UnknownEntityCommandException(commandId);
+            EntityValues.Debug(_logger, "{0}: {1}", Id, commandId);
+            command.Execute(args, done);
+        }
+    }
+
+    // Command "extension:doCommand" - runs another command of the same entity.
+    // Arguments: "command" (string, the id of the command to run); all other arguments are passed to that command
+    // unchanged, e.g. { command: "selectNOption", option: "Eco" } runs selectNOption(option: "Eco").
+    // The result is that command's result.
+    public class ExtensionDoCommandExecutor : ExtensionCommandExecutor
+    {
+        public ExtensionDoCommandExecutor(Func<string, EntityCommandInstance> getCommand, IComponentLogger logger)
+            : base("extension:doCommand", getCommand, logger)
+        {
         }
 
         internal override void Run(IDictionary<string, DriverEntityValue> args, Action<DriverEntityCommandResult> done)
@@ -397,30 +416,20 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             DriverEntityValue name;
             if (!args.TryGetValue("command", out name))
                 throw new ArgumentException("Missing argument \"command\" of " + Id);
-            string commandId = name.GetValue<string>();
-            EntityCommandInstance command = _getCommand(commandId);
-            if (command == null)
-                throw new UnknownEntityCommandException(commandId);
             Dictionary<string, DriverEntityValue> rest = new Dictionary<string, DriverEntityValue>(args);
             rest.Remove("command");
-            EntityValues.Debug(_logger, "{0}: {1}", Id, commandId);
-            command.Execute(rest, done);
+            RunCommand(name.GetValue<string>(), rest, done);
         }
     }
 
     // Command "extension:setPropertyValue" - sets a property through its setter command.
     // Arguments: "propertyId" (string) and "value"; runs "set" + propertyId with an upper-case first letter
-    // (e.g. "isOn" -> "setIsOn") with the single argument "value". An unknown setter throws UnknownEntityCommandException.
-    public class ExtensionSetPropertyValueExecutor : EntityCommandInstance
+    // (e.g. "isOn" -> "setIsOn") with the single argument "value".
+    public class ExtensionSetPropertyValueExecutor : ExtensionCommandExecutor
     {
-        private readonly Func<string, EntityCommandInstance> _getCommand;
-        private readonly IComponentLogger _logger;
-
         public ExtensionSetPropertyValueExecutor(Func<string, EntityCommandInstance> getCommand, IComponentLogger logger)
-            : base("extension:setPropertyValue")
+            : base("extension:setPropertyValue", getCommand, logger)
         {
-            _getCommand = getCommand;
-            _logger = logger;
         }
 
         internal override void Run(IDictionary<string, DriverEntityValue> args, Action<DriverEntityCommandResult> done)
@@ -428,12 +437,8 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             DriverEntityValue propertyId, value;
             if (!args.TryGetValue("propertyId", out propertyId) || !args.TryGetValue("value", out value))
                 throw new ArgumentException("Arguments \"propertyId\" and \"value\" are needed by " + Id);
-            string commandId = EntityIds.SetterCommandId(propertyId.GetValue<string>());
-            EntityCommandInstance command = _getCommand(commandId);
-            if (command == null)
-                throw new UnknownEntityCommandException(commandId);
-            EntityValues.Debug(_logger, "{0}: {1} = {2}", Id, commandId, value);
-            command.Execute(new Dictionary<string, DriverEntityValue> { { "value", value } }, done);
+            RunCommand(EntityIds.SetterCommandId(propertyId.GetValue<string>()),
+                new Dictionary<string, DriverEntityValue> { { "value", value } }, done);
         }
     }
 
