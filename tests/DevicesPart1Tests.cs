@@ -36,7 +36,7 @@ public class DevicesPart1Tests
 
     private static string LockEvent(string type, string user) { return "{\"eventType\":\"" + type + "\",\"associatedUserId\":" + user + "}"; }
 
-    private static void Added(Harness h, params string[] ids) { h.Until(() => ids.All(h.Controller.ControllerIds.Contains), string.Join(", ", ids)); }
+    private static void Added(Harness h, params string[] ids) { h.Until(() => ids.All(h.Published), string.Join(", ", ids)); }
 
     [Fact]
     public void LightsTakeTheirKindFromTheColourModesAndTurnOnDimColourAndFollowHomeAssistant()

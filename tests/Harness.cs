@@ -50,7 +50,7 @@ public sealed class Harness : IDisposable, IDriverLogger, IComponentLogger
         {
             Configure("127.0.0.1", Port.ToString(), Token);
             Until(() => Value("$root", "onlineIndicator:isOnline") == "true", "the driver to go online");
-            Until(() => Controller.ControllerIds.Contains("ha_switch_coffee_machine"), "the devices");
+            Until(() => Published("ha_switch_coffee_machine"), "the devices");
         }
     }
 
@@ -108,6 +108,12 @@ public sealed class Harness : IDisposable, IDriverLogger, IComponentLogger
             Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
             Thread.Sleep(20);
         }
+    }
+
+    // Whether the device list the host got holds this controller (it is published after the controllers are added).
+    public bool Published(string controllerId)
+    {
+        return (Value("$root", "platform:managedDevices") ?? "").Contains("\"" + controllerId + "\":");
     }
 
     public List<string> Changes { get { lock (_changes) return new List<string>(_changes); } }

@@ -73,7 +73,7 @@ public class PlatformTests
             h.Controller.StatusChanged += (s, e) => { if (e.ControllerId == "ha_switch_coffee_machine") Interlocked.Increment(ref configured); };
             Assert.Equal(new[] { "_Group_", "_ShowTile_", "_ShowInHome_" }, StepItems(h, "ha_switch_coffee_machine", "Switch"));
             Set(h, "ha_switch_coffee_machine", "_Group_", "Kitchen", "_ShowTile_", "false");
-            h.Until(() => h.Controller.ControllerIds.Contains("ha_switchgroup_kitchen"), "the group with its first member");
+            h.Until(() => h.Published("ha_switchgroup_kitchen"), "the group with its first member");
             Assert.Contains("\"ha_switchgroup_kitchen\":{\"uxCategory\":\"Other\",\"name\":\"Kitchen\"", h.Value("$root", "platform:managedDevices"));
             Assert.Contains("showinroompage=\"#false\"", h.Value("ha_switch_coffee_machine", "extension:uiDefinition"));
             Assert.Equal("Coffee Machine", h.Value("ha_switchgroup_kitchen", "switch1Label"));
@@ -90,8 +90,8 @@ public class PlatformTests
             Assert.Equal(new[] { "_ShowAll_", "_ShowInRoom_", "_ShowInHome_" }, StepItems(h, "ha_switchgroup_kitchen", "SwitchGroup"));
             Assert.Equal("true", h.Value("ha_switchgroup_kitchen", "showAll"));
             Set(h, "ha_switchgroup_kitchen", "_ShowAll_", "false", "_ShowInHome_", "true");
-            h.Until(() => h.Value("ha_switchgroup_kitchen", "showAll") == "false", "showAll off");
-            Assert.Contains("showinhomepage=\"#true\"", h.Value("ha_switchgroup_kitchen", "extension:uiDefinition"));
+            h.Until(() => h.Value("ha_switchgroup_kitchen", "showAll") == "false"
+                && h.Value("ha_switchgroup_kitchen", "extension:uiDefinition").Contains("showinhomepage=\"#true\""), "showAll off, on Home");
 
             // A sensor group has no All row.
             Set(h, "ha_sensor_outdoor_humidity", "_Group_", "Climate");
@@ -204,7 +204,7 @@ public class PlatformTests
         using (var h = new Harness(id, connect: false))
         {
             h.Configure("127.0.0.1", DeadPort(), Harness.Token);
-            h.Until(() => h.Controller.ControllerIds.Contains("ha_switchgroup_hall"), "the restored devices");
+            h.Until(() => h.Published("ha_switchgroup_hall"), "the restored devices");
             string devices = h.Value("$root", "platform:managedDevices");
             Assert.Contains("\"ha_light_a\":{\"uxCategory\":\"Light\",\"name\":\"A\",\"manufacturer\":\"Home Assistant\",\"model\":\"Switched Light\"", devices);
             Assert.Contains("\"name\":\"B\",\"manufacturer\":\"Home Assistant\",\"model\":\"Dimmable Light\"", devices);
