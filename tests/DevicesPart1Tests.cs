@@ -12,12 +12,6 @@ public class DevicesPart1Tests
 {
     private const string ColourAndWhite = "{'supported_color_modes':['color_temp','hs'],";
 
-    // Pushes a state from the stand-in; the attributes are written with ' for ".
-    private static void Push(Harness h, string entityId, string state, string attributes = null)
-    {
-        h.Server.Command("state " + entityId + " " + state + (attributes != null ? " " + attributes.Replace('\'', '"') : ""));
-    }
-
     private static void Wait(Harness h, string id, string property, string value) { h.Until(() => h.Value(id, property) == value, id + " " + property + " = " + value); }
 
     private static void WaitNumber(Harness h, string id, string property, double value)
@@ -30,10 +24,6 @@ public class DevicesPart1Tests
 
     private static void NoCall(Harness h, int from, string text) { Assert.DoesNotContain(h.Server.Lines.Skip(from), l => l.Contains(text)); }
 
-    private static int Calls(Harness h, int from) { return h.Server.Lines.Skip(from).Count(l => l.StartsWith("call_service")); }
-
-    private static void Set(Harness h, string id, string item, string value) { h.Controller.ApplyConfiguration(id, new Dictionary<string, string> { { item, value } }); }
-
     private static string LockEvent(string type, string user) { return "{\"eventType\":\"" + type + "\",\"associatedUserId\":" + user + "}"; }
 
     private static void Added(Harness h, params string[] ids) { h.Until(() => ids.All(h.Published), string.Join(", ", ids)); }
@@ -43,8 +33,8 @@ public class DevicesPart1Tests
     {
         using (var h = new Harness())
         {
-            Push(h, "light.strip", "on", "{'supported_color_modes':['hs'],'color_mode':'hs','hs_color':[200,40],'brightness':255,'friendly_name':'Strip'}");
-            Push(h, "light.bulb", "off", "{'supported_color_modes':[],'friendly_name':'Bulb'}");
+            h.Push("light.strip", "on", "{'supported_color_modes':['hs'],'color_mode':'hs','hs_color':[200,40],'brightness':255,'friendly_name':'Strip'}");
+            h.Push("light.bulb", "off", "{'supported_color_modes':[],'friendly_name':'Bulb'}");
             Added(h, "ha_light_strip", "ha_light_bulb");
             var devices = JObject.Parse(h.Value("$root", "platform:managedDevices"));
             foreach (var pair in new[] { "porch:Switched Light", "hallway:Dimmable Light", "desk:Tunable White Light",
@@ -65,15 +55,15 @@ public class DevicesPart1Tests
             h.Do("ha_light_desk", "lightColorTemperature:setLevel", "level", 3000);
             h.Call("call_service light.turn_on light.desk {\"color_temp_kelvin\":3000}");
 
-            Push(h, "light.porch", "on");
+            h.Push("light.porch", "on");
             Wait(h, "ha_light_porch", "light:isOn", "true");
-            Push(h, "light.hallway", "on", "{'supported_color_modes':['brightness'],'brightness':51}");
+            h.Push("light.hallway", "on", "{'supported_color_modes':['brightness'],'brightness':51}");
             WaitNumber(h, "ha_light_hallway", "lightDimmer:level", 0.2);
-            Push(h, "light.kitchen", "on", ColourAndWhite + "'color_mode':'hs','hs_color':[120,50],'brightness':255}");
+            h.Push("light.kitchen", "on", ColourAndWhite + "'color_mode':'hs','hs_color':[120,50],'brightness':255}");
             WaitNumber(h, "ha_light_kitchen", "lightColor:hue", 120.0 / 359);
             WaitNumber(h, "ha_light_kitchen", "lightColor:saturation", 0.5);
             WaitNumber(h, "ha_light_kitchen", "lightDimmer:level", 1);
-            Push(h, "light.desk", "on", "{'supported_color_modes':['color_temp'],'color_mode':'color_temp','color_temp_kelvin':3500,'brightness':200}");
+            h.Push("light.desk", "on", "{'supported_color_modes':['color_temp'],'color_mode':'color_temp','color_temp_kelvin':3500,'brightness':200}");
             Wait(h, "ha_light_desk", "lightColorTemperature:level", "3500");
         }
     }
@@ -83,7 +73,7 @@ public class DevicesPart1Tests
     {
         using (var h = new Harness())
         {
-            Push(h, "light.lamp", "off", ColourAndWhite + "'min_color_temp_kelvin':2000,'max_color_temp_kelvin':6500,'friendly_name':'Lamp'}");
+            h.Push("light.lamp", "off", ColourAndWhite + "'min_color_temp_kelvin':2000,'max_color_temp_kelvin':6500,'friendly_name':'Lamp'}");
             Added(h, "ha_light_lamp");
             // The hallway was found on: a level under 0.02 right after the start is taken for a stale replay.
             h.Do("ha_light_hallway", "lightDimmer:setLevel", "level", 0.01);
@@ -111,13 +101,13 @@ public class DevicesPart1Tests
             mark = h.Mark;
             h.Do("ha_light_lamp", "lightEmulatedColorTemperature:setLevel", "level", 9000);
             h.Call("call_service light.turn_on light.lamp {\"color_temp_kelvin\":6500}", mark);
-            Push(h, "light.lamp", "on", ColourAndWhite + "'color_mode':'color_temp','color_temp_kelvin':1500,'brightness':25}");
-            Push(h, "light.lamp", "on", ColourAndWhite + "'color_mode':'color_temp','color_temp_kelvin':1500,'brightness':51}");
+            h.Push("light.lamp", "on", ColourAndWhite + "'color_mode':'color_temp','color_temp_kelvin':1500,'brightness':25}");
+            h.Push("light.lamp", "on", ColourAndWhite + "'color_mode':'color_temp','color_temp_kelvin':1500,'brightness':51}");
             WaitNumber(h, "ha_light_lamp", "lightDimmer:level", 0.2);
             Assert.Equal("2000", h.Value("ha_light_lamp", "lightEmulatedColorTemperature:level"));
             Assert.DoesNotContain(h.Changes, c => c.StartsWith("ha_light_lamp lightDimmer:level = 0.09"));
             // A colour + white light takes HA's colour temperature only in color_temp mode.
-            Push(h, "light.lamp", "on", ColourAndWhite + "'color_mode':'hs','hs_color':[10,20],'color_temp_kelvin':5000,'brightness':51}");
+            h.Push("light.lamp", "on", ColourAndWhite + "'color_mode':'hs','hs_color':[10,20],'color_temp_kelvin':5000,'brightness':51}");
             WaitNumber(h, "ha_light_lamp", "lightColor:saturation", 0.2);
             Assert.Equal("2000", h.Value("ha_light_lamp", "lightEmulatedColorTemperature:level"));
 
@@ -133,7 +123,7 @@ public class DevicesPart1Tests
     {
         using (var h = new Harness())
         {
-            Set(h, "ha_lock_back_door", "_PinCode_", " 1234 ");
+            h.Apply("ha_lock_back_door", "_PinCode_", " 1234 ");
             Assert.Equal("None", h.Do("ha_lock_back_door", "lock:lock").Value.Value.ToString());
             h.Call("call_service lock.lock lock.back_door {\"code\":\"1234\"}");
             h.Do("ha_lock_back_door", "openLatch");
@@ -142,20 +132,20 @@ public class DevicesPart1Tests
             h.Call("call_service lock.unlock lock.front_door {}");
 
             // A flip that follows our own command is a remote one, the first after discovery too.
-            Push(h, "lock.front_door", "unlocked");
+            h.Push("lock.front_door", "unlocked");
             Wait(h, "ha_lock_front_door", "lock:lastLockEvent", LockEvent("UnlockedRemotely", "null"));
             Assert.Equal("Unlocked", h.Value("ha_lock_front_door", "lock:state"));
-            Push(h, "lock.front_door", "locked", "{'changed_by':' Alex '}");
+            h.Push("lock.front_door", "locked", "{'changed_by':' Alex '}");
             Wait(h, "ha_lock_front_door", "lock:lastLockEvent", LockEvent("Locked", "\"Alex\""));
             // Opening counts as an unlock.
-            Push(h, "lock.back_door", "locked", "{'changed_by':'','supported_features':1}");
+            h.Push("lock.back_door", "locked", "{'changed_by':'','supported_features':1}");
             Wait(h, "ha_lock_back_door", "lock:lastLockEvent", LockEvent("Locked", "null"));
-            Push(h, "lock.back_door", "open", "{'changed_by':'','supported_features':1}");
+            h.Push("lock.back_door", "open", "{'changed_by':'','supported_features':1}");
             Wait(h, "ha_lock_back_door", "lock:lastLockEvent", LockEvent("UnlockedRemotely", "null"));
 
             // The battery sensor of the same HA device.
             Assert.Equal("87", h.Value("ha_lock_front_door", "batteryInformation:level"));
-            Push(h, "sensor.front_door_lock_battery", "10");
+            h.Push("sensor.front_door_lock_battery", "10");
             Wait(h, "ha_lock_front_door", "batteryInformation:state", "Low");
             Assert.Equal("10", h.Value("ha_lock_front_door", "batteryInformation:level"));
         }
@@ -191,21 +181,21 @@ public class DevicesPart1Tests
 
             foreach (var pair in new[] { "jammed:Jammed", "locking:Locking", "opening:Unlocking", "unlocking:Unlocking", "open:Unlocked", "locked:Locked" })
             {
-                Push(h, "lock.front_door", pair.Split(':')[0]);
+                h.Push("lock.front_door", pair.Split(':')[0]);
                 Wait(h, "ha_lock_front_door", "lock:state", pair.Split(':')[1]);
             }
-            Push(h, "lock.front_door", "broken");
+            h.Push("lock.front_door", "broken");
             Wait(h, "ha_lock_front_door", "lock:state", null);
 
             foreach (var pair in new[] { "5:5:Critical", "15.4:15:Low", "16:16:Good", "120:100:Good", "-3:0:Critical" })
             {
                 var p = pair.Split(':');
-                Push(h, "lock.back_door", "unlocked", "{'code_format':'^\\\\d{4}$','battery_level':" + p[0] + ",'supported_features':1}");
+                h.Push("lock.back_door", "unlocked", "{'code_format':'^\\\\d{4}$','battery_level':" + p[0] + ",'supported_features':1}");
                 Wait(h, "ha_lock_back_door", "batteryInformation:level", p[1]);
                 Wait(h, "ha_lock_back_door", "batteryInformation:state", p[2]);
             }
             // An unreadable battery sensor is Unknown and keeps the last level.
-            Push(h, "sensor.front_door_lock_battery", "unavailable");
+            h.Push("sensor.front_door_lock_battery", "unavailable");
             Wait(h, "ha_lock_front_door", "batteryInformation:state", "Unknown");
             Assert.Equal("87", h.Value("ha_lock_front_door", "batteryInformation:level"));
         }
@@ -226,11 +216,11 @@ public class DevicesPart1Tests
                 "open:0:Open", "closed::Closed", "open::Open", "stopped::" })
             {
                 var p = pair.Split(':');
-                Push(h, "cover.garage_door", p[0], "{'device_class':'garage'" + (p[1].Length > 0 ? ",'current_position':" + p[1] : "") + "}");
+                h.Push("cover.garage_door", p[0], "{'device_class':'garage'" + (p[1].Length > 0 ? ",'current_position':" + p[1] : "") + "}");
                 Wait(h, "ha_cover_garage_door", "entry:state", p[2].Length > 0 ? p[2] : null);
             }
 
-            Push(h, "cover.front_gate", "closed", "{'device_class':'gate','friendly_name':'Front Gate'}");
+            h.Push("cover.front_gate", "closed", "{'device_class':'gate','friendly_name':'Front Gate'}");
             Added(h, "ha_cover_front_gate");
             var devices = JObject.Parse(h.Value("$root", "platform:managedDevices"));
             Assert.Equal("Gate", (string)devices["ha_cover_front_gate"]["model"]);
@@ -262,22 +252,22 @@ public class DevicesPart1Tests
 
             // The first flip after discovery raises its event; a repeat or a state between two equal ends raises none.
             Assert.Equal("Off", h.Value("ha_switch_coffee_machine", "status"));
-            Push(h, "switch.coffee_machine", "on");
+            h.Push("switch.coffee_machine", "on");
             Wait(h, "ha_switch_coffee_machine", "isOn", "true");
             h.Until(() => Events(h, "ha_switch_coffee_machine", "turnedOn") == 1, "turnedOn");
             Assert.Equal("icQuickAction", h.Value("ha_switch_coffee_machine", "tileIcon"));
-            Push(h, "switch.coffee_machine", "unknown");
+            h.Push("switch.coffee_machine", "unknown");
             Wait(h, "ha_switch_coffee_machine", "status", "Unknown");
             Assert.Equal("false", h.Value("ha_switch_coffee_machine", "isOn"));
-            Push(h, "switch.coffee_machine", "on");
-            Push(h, "switch.coffee_machine", "off");
+            h.Push("switch.coffee_machine", "on");
+            h.Push("switch.coffee_machine", "off");
             h.Until(() => Events(h, "ha_switch_coffee_machine", "turnedOff") == 1, "turnedOff");
             Assert.Equal(1, Events(h, "ha_switch_coffee_machine", "turnedOn"));
             Assert.Equal("icGenericDeviceOff", h.Value("ha_switch_coffee_machine", "tileIcon"));
 
-            Push(h, "input_boolean.guest_mode", "off");
+            h.Push("input_boolean.guest_mode", "off");
             h.Until(() => Events(h, "ha_input_boolean_guest_mode", "turnedOff") == 1, "the toggle's turnedOff");
-            Push(h, "siren.alarm", "on");
+            h.Push("siren.alarm", "on");
             Wait(h, "ha_siren_alarm", "tileIcon", "icPoliceRegular");
             Assert.Equal(1, Events(h, "ha_siren_alarm", "turnedOn"));
         }
@@ -303,13 +293,13 @@ public class DevicesPart1Tests
     {
         using (var h = new Harness())
         {
-            Push(h, "switch.kettle", "off", "{'friendly_name':'Kettle'}");
-            Push(h, "siren.backyard", "off", "{'friendly_name':'Backyard Siren'}");
+            h.Push("switch.kettle", "off", "{'friendly_name':'Kettle'}");
+            h.Push("siren.backyard", "off", "{'friendly_name':'Backyard Siren'}");
             Added(h, "ha_switch_kettle", "ha_siren_backyard");
             foreach (var id in new[] { "ha_switch_coffee_machine", "ha_input_boolean_guest_mode", "ha_switch_kettle" })
-                Set(h, id, "_Group_", "Kitchen");
-            Set(h, "ha_siren_alarm", "_Group_", "Outside");
-            Set(h, "ha_siren_backyard", "_Group_", "Outside");
+                h.Apply(id, "_Group_", "Kitchen");
+            h.Apply("ha_siren_alarm", "_Group_", "Outside");
+            h.Apply("ha_siren_backyard", "_Group_", "Outside");
             const string group = "ha_switchgroup_kitchen";
             Added(h, group, "ha_sirengroup_outside");
             Wait(h, group, "switch3Label", "Kettle");
@@ -327,26 +317,26 @@ public class DevicesPart1Tests
             h.Do(group, "setSwitch5Value", "value", true);
             h.Do(group, "setSwitch3Value", "value", true);
             h.Call("call_service switch.turn_on switch.kettle {}", mark);
-            Assert.Equal(5, Calls(h, mark));
+            Assert.Equal(5, h.CallsSince(mark));
 
-            Push(h, "switch.kettle", "on");
+            h.Push("switch.kettle", "on");
             Wait(h, group, "switch3Value", "true");
             Assert.Equal("On", h.Value(group, "switch3Status"));
             Wait(h, group, "status", "2 on");
-            Push(h, "switch.coffee_machine", "on");
+            h.Push("switch.coffee_machine", "on");
             Wait(h, group, "status", "All on");
-            Push(h, "input_boolean.guest_mode", "off");
-            Push(h, "switch.coffee_machine", "off");
-            Push(h, "switch.kettle", "unavailable");
+            h.Push("input_boolean.guest_mode", "off");
+            h.Push("switch.coffee_machine", "off");
+            h.Push("switch.kettle", "unavailable");
             Wait(h, group, "status", "Off");
-            Push(h, "switch.kettle", "off");
+            h.Push("switch.kettle", "off");
             Wait(h, group, "status", "All off");
             Assert.Equal("icGenericDeviceOff", h.Value(group, "tileIcon"));
 
             mark = h.Mark;
             h.Do("ha_sirengroup_outside", "allOn");
             h.Call("call_service siren.turn_on siren.alarm,siren.backyard {}", mark);
-            Push(h, "siren.backyard", "on");
+            h.Push("siren.backyard", "on");
             Wait(h, "ha_sirengroup_outside", "tileIcon", "icPoliceRegular");
             Assert.Equal("1 on", h.Value("ha_sirengroup_outside", "status"));
         }
@@ -368,31 +358,31 @@ public class DevicesPart1Tests
 
             // The first press after discovery counts, and so does a second within the same second.
             const string wake = "ha_input_button_wake_up";
-            Push(h, "input_button.wake_up", "2024-06-01T10:05:00.100000+00:00");
+            h.Push("input_button.wake_up", "2024-06-01T10:05:00.100000+00:00");
             h.Until(() => Events(h, wake, "pressed") == 1, "the first press");
-            Push(h, "input_button.wake_up", "2024-06-01T10:05:00.900000+00:00");
+            h.Push("input_button.wake_up", "2024-06-01T10:05:00.900000+00:00");
             h.Until(() => Events(h, wake, "pressed") == 2, "the second press");
             // Unavailable, and coming back with the same marker, is no press; "unknown" is none either.
-            Push(h, "input_button.wake_up", "unavailable");
+            h.Push("input_button.wake_up", "unavailable");
             Wait(h, wake, "status", "Unavailable");
-            Push(h, "input_button.wake_up", "2024-06-01T10:05:00.900000+00:00");
+            h.Push("input_button.wake_up", "2024-06-01T10:05:00.900000+00:00");
             Wait(h, wake, "status", "");
-            Push(h, "input_button.wake_up", "unknown");
-            Push(h, "button.router_restart", "2024-06-01T10:06:00.000000+00:00");
+            h.Push("input_button.wake_up", "unknown");
+            h.Push("button.router_restart", "2024-06-01T10:06:00.000000+00:00");
             h.Until(() => Events(h, "ha_button_router_restart", "pressed") == 1, "the button's press");
             Assert.Equal(2, Events(h, wake, "pressed"));
 
             // An automation counts a new last_triggered; while off it shows Disabled.
-            Push(h, "automation.lights_at_sunset", "on", "{'last_triggered':'2024-06-01T19:42:10.123456+00:00'}");
+            h.Push("automation.lights_at_sunset", "on", "{'last_triggered':'2024-06-01T19:42:10.123456+00:00'}");
             h.Until(() => Events(h, "ha_automation_lights_at_sunset", "pressed") == 1, "the trigger");
-            Push(h, "automation.lights_at_sunset", "off", "{'last_triggered':'2024-06-01T19:42:10.123456+00:00'}");
+            h.Push("automation.lights_at_sunset", "off", "{'last_triggered':'2024-06-01T19:42:10.123456+00:00'}");
             Wait(h, "ha_automation_lights_at_sunset", "status", "Disabled");
             // A script counts only on turning on, and shows Running meanwhile.
-            Push(h, "script.good_night", "on");
+            h.Push("script.good_night", "on");
             Wait(h, "ha_script_good_night", "status", "Running");
-            Push(h, "script.good_night", "off");
+            h.Push("script.good_night", "off");
             Wait(h, "ha_script_good_night", "status", "");
-            Push(h, "scene.movie_night", "2024-06-01T20:00:00.000000+00:00");
+            h.Push("scene.movie_night", "2024-06-01T20:00:00.000000+00:00");
             h.Until(() => Events(h, "ha_scene_movie_night", "pressed") == 1, "the scene");
             Assert.Equal(1, Events(h, "ha_script_good_night", "pressed"));
             Assert.Equal(1, Events(h, "ha_automation_lights_at_sunset", "pressed"));
@@ -405,7 +395,7 @@ public class DevicesPart1Tests
         using (var h = new Harness())
         {
             foreach (var id in new[] { "ha_scene_movie_night", "ha_script_good_night", "ha_automation_lights_at_sunset", "ha_input_button_wake_up" })
-                Set(h, id, "_Group_", "Evening");
+                h.Apply(id, "_Group_", "Evening");
             const string group = "ha_buttongroup_evening";
             Added(h, group);
             Wait(h, group, "button4Label", "Wake Up");
@@ -421,8 +411,8 @@ public class DevicesPart1Tests
                 h.Do(group, "button" + (i + 1) + "Press");
                 h.Call("call_service " + calls[i] + " {}", mark);
             }
-            Assert.Equal(calls.Length, Calls(h, mark));
-            Push(h, "script.good_night", "on");
+            Assert.Equal(calls.Length, h.CallsSince(mark));
+            h.Push("script.good_night", "on");
             Wait(h, group, "button1Label", "Good Night: Running");
         }
     }
@@ -445,16 +435,16 @@ public class DevicesPart1Tests
             h.Call("call_service remote.turn_on remote.living_room_tv {\"activity\":\"Watch TV\"}", mark);
             h.Do(tv, "setActivity", "value", "Play Music");
             h.Call("call_service remote.turn_on remote.living_room_tv {\"activity\":\"Play Music\"}", mark);
-            Assert.Equal(5, Calls(h, mark));
+            Assert.Equal(5, h.CallsSince(mark));
             Assert.Equal("false", h.Value(tv, "activity4Visible"));
 
             const string attributes = "{'activity_list':['PowerOff','Watch TV','Play Music'],'supported_features':4,'current_activity':'";
-            Push(h, "remote.living_room_tv", "off", attributes + "PowerOff'}");
+            h.Push("remote.living_room_tv", "off", attributes + "PowerOff'}");
             Wait(h, tv, "status", "Off");
             Assert.Equal("", h.Value(tv, "currentActivity"));
             Assert.Equal("false", h.Value(tv, "isOn"));
             Assert.Equal(1, Events(h, tv, "turnedOff"));
-            Push(h, "remote.living_room_tv", "on", attributes + "Play Music'}");
+            h.Push("remote.living_room_tv", "on", attributes + "Play Music'}");
             Wait(h, tv, "status", "On · Play Music");
             Assert.Equal("Play Music", h.Value(tv, "currentActivity"));
             Assert.Equal("true", h.Value(tv, "isOn"));
@@ -475,17 +465,17 @@ public class DevicesPart1Tests
                 h.Call("call_service vacuum." + command.Split(':')[1] + " vacuum.robot {}", mark);
             }
             Assert.Equal("Docked", h.Value(robot, "status"));
-            Push(h, "vacuum.robot", "cleaning");
+            h.Push("vacuum.robot", "cleaning");
             Wait(h, robot, "status", "Cleaning");
             Assert.Equal("icGenericDeviceOn", h.Value(robot, "tileIcon"));
             h.Until(() => Events(h, robot, "startedCleaning") == 1, "startedCleaning");
             foreach (var pair in new[] { "paused:Paused", "returning:Returning", "docked:Docked", "error:Error", "mopping:Unknown" })
             {
-                Push(h, "vacuum.robot", pair.Split(':')[0]);
+                h.Push("vacuum.robot", pair.Split(':')[0]);
                 Wait(h, robot, "status", pair.Split(':')[1]);
             }
             Assert.Equal(1, Events(h, robot, "docked"));
-            Push(h, "vacuum.robot", "unavailable");
+            h.Push("vacuum.robot", "unavailable");
             Wait(h, robot, "onlineIndicator:isOnline", "false");
             Assert.Equal("Unavailable", h.Value(robot, "status"));
         }

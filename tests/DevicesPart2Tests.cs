@@ -32,15 +32,10 @@ public class DevicesPart2Tests
         h.Call(J(call), mark);
     }
 
-    static void State(Harness h, string entityId, string state, string attributes = "")
-    {
-        h.Server.Command(J("state " + entityId + " " + state + " " + attributes));
-    }
-
     // Pushes a new entity from the stand-in and waits for its device.
     static void Add(Harness h, string entityId, string state, string attributes)
     {
-        State(h, entityId, state, attributes);
+        h.Push(entityId, state, attributes);
         h.Until(() => h.Controller.ControllerIds.Contains("ha_" + entityId.Replace('.', '_')), entityId);
     }
 
@@ -48,13 +43,8 @@ public class DevicesPart2Tests
     static void Group(Harness h, string groupId, string name, string rowProperty, params string[] members)
     {
         foreach (string member in members)
-            h.Controller.ApplyConfiguration(member, new Dictionary<string, string> { { "_Group_", name } });
+            h.Apply(member, "_Group_", name);
         h.Until(() => h.Controller.ControllerIds.Contains(groupId) && h.Value(groupId, rowProperty) == "true", groupId);
-    }
-
-    static int CallsSince(Harness h, int from)
-    {
-        return h.Server.Lines.Skip(from).Count(l => l.StartsWith("call_service"));
     }
 
     static string[] Events(Harness h, string id)
@@ -80,7 +70,7 @@ public class DevicesPart2Tests
             HasPage(h, id, "Shade.xml");
             // The discovery state (open) is the first end state; a state between two equal end states raises nothing.
             foreach (string state in new[] { "closed", "opening", "closed", "open", "closed" })
-                State(h, "cover.living_room_shade", state);
+                h.Push("cover.living_room_shade", state);
             h.Until(() => Events(h, id).Length == 3, "three events");
             Assert.Equal(new[] { "closed", "opened", "closed" }, Events(h, id));
             Assert.Equal("Closed", h.Value(id, "status"));
@@ -105,11 +95,11 @@ public class DevicesPart2Tests
             int mark = h.Mark;
             Set(h, id, "position", 10);
             Sends(h, id, "position", 42.5, "valve.set_valve_position valve.radiator_main {'position':42}");
-            Assert.Equal(1, CallsSince(h, mark));
+            Assert.Equal(1, h.CallsSince(mark));
             Runs(h, id, "setPosition", "{'position':100}", "value", 150.4);
             Sends(h, id, "isOpen", false, "valve.close_valve valve.radiator_main {}");
             // HA's position is held for 3 s after a send, then applied; its status is not.
-            State(h, "valve.radiator_main", "opening", "{'current_position':70,'supported_features':15}");
+            h.Push("valve.radiator_main", "opening", "{'current_position':70,'supported_features':15}");
             h.Until(() => h.Value(id, "status") == "Opening", "Opening");
             Assert.Equal("100", h.Value(id, "position"));
             h.Until(() => h.Value(id, "position") == "70", "the held position", 5000);
@@ -134,8 +124,8 @@ public class DevicesPart2Tests
             Runs(h, g, "stopAll", "cover.stop_cover cover.living_room_shade {}");
             h.Do(g, "shade3Close");
             Runs(h, g, "shade1Close", "cover.close_cover cover.bedroom_blind {}");
-            Assert.Equal(3, CallsSince(h, mark));
-            State(h, "cover.living_room_shade", "opening");
+            Assert.Equal(3, h.CallsSince(mark));
+            h.Push("cover.living_room_shade", "opening");
             h.Until(() => h.Value(g, "status") == "Moving", "Moving");
 
             const string v = "ha_valvegroup_garden";
@@ -148,7 +138,7 @@ public class DevicesPart2Tests
             // The binary valve's row takes no position.
             Set(h, v, "shade1Percent", 25);
             Runs(h, v, "shade1Open", "valve.open_valve valve.garden_water {}");
-            Assert.Equal(3, CallsSince(h, mark));
+            Assert.Equal(3, h.CallsSince(mark));
         }
     }
 
@@ -169,7 +159,7 @@ public class DevicesPart2Tests
             Runs(h, ac, "setPreset", "climate.set_preset_mode climate.living_room_ac {'preset_mode':'eco'}", "value", "Eco");
             // A single target, clamped to max_temp.
             Sends(h, ac, "setpointCool", 40, "climate.set_temperature climate.living_room_ac {'temperature':30.0}");
-            State(h, "climate.living_room_ac", "heat", "{'hvac_modes':['off','cool','heat'],'min_temp':16,'max_temp':30,"
+            h.Push("climate.living_room_ac", "heat", "{'hvac_modes':['off','cool','heat'],'min_temp':16,'max_temp':30,"
                 + "'current_temperature':19,'temperature':23,'supported_features':385}");
             h.Until(() => h.Value(ac, "status") == "Heat 23° · now 19°", "the new state", 6000);
             Assert.Equal("heat", h.Value(ac, "hvacMode"));
@@ -220,7 +210,7 @@ public class DevicesPart2Tests
             Runs(h, id, "toggle", "fan.toggle fan.bedroom_ceiling {}");
             // Speed 2 of 3 is sent as 66 % and held against HA's older state for 1.5 s.
             Sends(h, id, "speed4", "2", "fan.set_percentage fan.bedroom_ceiling {'percentage':66}");
-            State(h, "fan.bedroom_ceiling", "on", "{'percentage':100,'percentage_step':33.333333333333336,'supported_features':63,"
+            h.Push("fan.bedroom_ceiling", "on", "{'percentage':100,'percentage_step':33.333333333333336,'supported_features':63,"
                 + "'preset_modes':['auto'],'direction':'forward','oscillating':true}");
             h.Until(() => h.Value(id, "oscillating") == "true", "oscillating");
             Assert.Equal("66", h.Value(id, "percentage"));
@@ -230,12 +220,12 @@ public class DevicesPart2Tests
             int mark = h.Mark;
             Set(h, id, "percentage", 30);
             Sends(h, id, "percentage", 0, "fan.turn_off");
-            Assert.Equal(1, CallsSince(h, mark));
+            Assert.Equal(1, h.CallsSince(mark));
             Runs(h, id, "setOscillation", "fan.oscillate fan.bedroom_ceiling {'oscillating':false}", "value", "off");
             Sends(h, id, "direction", "reverse", "fan.set_direction fan.bedroom_ceiling {'direction':'reverse'}");
             Sends(h, id, "presetMode", "auto", "fan.set_preset_mode fan.bedroom_ceiling {'preset_mode':'auto'}");
-            State(h, "fan.bedroom_ceiling", "off");
-            State(h, "fan.bedroom_ceiling", "on");
+            h.Push("fan.bedroom_ceiling", "off");
+            h.Push("fan.bedroom_ceiling", "on");
             h.Until(() => Events(h, id).Contains("turnedOn"), "turnedOn");
 
             Add(h, "fan.attic", "off", "{'percentage':0,'percentage_step':1,'friendly_name':'Attic Fan','supported_features':1}");
@@ -247,7 +237,7 @@ public class DevicesPart2Tests
             Runs(h, g, "allOff", "fan.turn_off fan.attic,fan.bedroom_ceiling {}");
             Set(h, g, "fan3On", true);
             Sends(h, g, "fan1Percentage", 40, "fan.set_percentage fan.attic {'percentage':40}");
-            Assert.Equal(2, CallsSince(h, mark));
+            Assert.Equal(2, h.CallsSince(mark));
             h.Until(() => h.Value(g, "status") == "All on", "All on");
         }
     }
@@ -265,9 +255,9 @@ public class DevicesPart2Tests
             Set(h, id, "targetHumidity", 52);
             Sends(h, id, "targetHumidity", 55.4, "humidifier.set_humidity humidifier.bedroom {'humidity':55.0}");
             Sends(h, id, "mode", "eco", "humidifier.set_mode humidifier.bedroom {'mode':'eco'}");
-            State(h, "humidifier.bedroom", "on", "{'current_humidity':52,'humidity':40,'action':'drying','supported_features':1}");
+            h.Push("humidifier.bedroom", "on", "{'current_humidity':52,'humidity':40,'action':'drying','supported_features':1}");
             h.Until(() => h.Value(id, "status") == "Drying to 40 % · now 52 %", "drying", 5000);
-            State(h, "humidifier.bedroom", "off");
+            h.Push("humidifier.bedroom", "off");
             h.Until(() => h.Value(id, "status") == "Off · now 52 %", "off");
             Assert.Equal(new[] { "turnedOff" }, Events(h, id));
             // Modes only with feature bit 1.
@@ -287,7 +277,7 @@ public class DevicesPart2Tests
             Sends(h, id, "operationMode", "performance", "water_heater.set_operation_mode water_heater.boiler {'operation_mode':'performance'}");
             Sends(h, id, "isOn", false, "water_heater.turn_off water_heater.boiler {}");
             Sends(h, id, "awayMode", true, "water_heater.set_away_mode water_heater.boiler {'away_mode':true}");
-            State(h, "water_heater.boiler", "eco", "{'operation_list':['eco','off'],'operation_mode':'eco','away_mode':'on',"
+            h.Push("water_heater.boiler", "eco", "{'operation_list':['eco','off'],'operation_mode':'eco','away_mode':'on',"
                 + "'current_temperature':47.5,'temperature':50,'supported_features':15}");
             h.Until(() => h.Value(id, "status") == "Eco · 50° · away · now 47.5°", "the new state", 5000);
             // Without ON_OFF, off and on go through the operation modes.
@@ -316,7 +306,7 @@ public class DevicesPart2Tests
             Set(h, g, "number3Percent", 50);
             Sends(h, g, "number2On", true, "input_number.set_value input_number.target_volume {'value':100.0}");
             Sends(h, g, "number1Percent", 100, "number.set_value number.desk_height {'value':120.0}");
-            Assert.Equal(2, CallsSince(h, mark));
+            Assert.Equal(2, h.CallsSince(mark));
             h.Until(() => h.Value(g, "status") == "120.0 cm · 100 %", "the summary");
         }
     }
@@ -334,9 +324,9 @@ public class DevicesPart2Tests
             Runs(h, id, "previous", "select.select_previous select.washer_program {}");
             Runs(h, "ha_input_select_house_mode", "next", "input_select.select_next input_select.house_mode {}");
             // A state without options keeps the last ones.
-            State(h, "select.washer_program", "Eco", "{'options':['Eco','Wool']}");
+            h.Push("select.washer_program", "Eco", "{'options':['Eco','Wool']}");
             h.Until(() => h.Value(id, "options") == J("[{'name':'Eco'},{'name':'Wool'}]"), "the new options");
-            State(h, "select.washer_program", "unavailable", "{}");
+            h.Push("select.washer_program", "unavailable", "{}");
             h.Until(() => h.Value(id, "status") == "Unavailable", "unavailable");
             Assert.Equal("", h.Value(id, "currentOption"));
             Assert.Equal(J("[{'name':'Eco'},{'name':'Wool'}]"), h.Value(id, "options"));
@@ -348,7 +338,7 @@ public class DevicesPart2Tests
             int mark = h.Mark;
             h.Do(g, "select3Option", "option", "Away");
             Runs(h, g, "select1Option", "input_select.select_option input_select.house_mode {'option':'Away'}", "option", "Away");
-            Assert.Equal(1, CallsSince(h, mark));
+            Assert.Equal(1, h.CallsSince(mark));
         }
     }
 
@@ -369,12 +359,12 @@ public class DevicesPart2Tests
             h.Until(() => h.Value(id, "item3Visible") == "false", "the new list");
             Assert.Equal("Eggs", h.Value(id, "item1Label"));
             Assert.Equal("Milk", h.Value(id, "item2Label"));
-            State(h, "todo.shopping_list", "0");
+            h.Push("todo.shopping_list", "0");
             h.Until(() => h.Value(id, "status") == "All done", "All done");
             int mark = h.Mark;
             h.Do(id, "item3");
             Runs(h, id, "item1", "{'item':'a4','status':'completed'}");
-            Assert.Equal(1, CallsSince(h, mark));
+            Assert.Equal(1, h.CallsSince(mark));
 
             // Removals wait for the in-use check, 2 min after the start: its work is run now.
             object platform = Find(h.Controller, typeof(HomeAssistantPlatform), 0);
@@ -425,18 +415,18 @@ public class DevicesPart2Tests
             Assert.Equal("Dentist · until 11:00", h.Value("ha_calendar_family", "status"));
 
             // A numeric sensor pushes at most once in 2 s, then the last value; a binary sensor at once.
-            State(h, "sensor.living_room_temperature", "22.5");
+            h.Push("sensor.living_room_temperature", "22.5");
             h.Until(() => h.Value(temp, "status") == "22.5 °C", "the first value");
-            State(h, "sensor.living_room_temperature", "23.9");
-            State(h, "binary_sensor.front_door_contact", "on");
+            h.Push("sensor.living_room_temperature", "23.9");
+            h.Push("binary_sensor.front_door_contact", "on");
             h.Until(() => h.Value(door, "status") == "Open", "Open");
             Assert.Equal("22.5 °C", h.Value(temp, "status"));
             h.Until(() => h.Value(temp, "status") == "23.9 °C", "the trailing value", 4000);
             // The discovery state is the first end state seen; a zone counts as away.
-            State(h, "binary_sensor.front_door_contact", "off");
-            State(h, "binary_sensor.front_door_contact", "on");
-            State(h, "person.alex", "Work");
-            State(h, "person.alex", "home");
+            h.Push("binary_sensor.front_door_contact", "off");
+            h.Push("binary_sensor.front_door_contact", "on");
+            h.Push("person.alex", "Work");
+            h.Push("person.alex", "home");
             h.Until(() => Events(h, "ha_person_alex").Length == 1, "arrived");
             Assert.Equal(new[] { "becameOn" }, Events(h, "ha_person_alex"));
             Assert.Equal(new[] { "becameOn", "becameOff", "becameOn" }, Events(h, door));
@@ -446,7 +436,7 @@ public class DevicesPart2Tests
             const string bell = "ha_event_front_doorbell";
             foreach (string state in new[] { "2024-06-01T09:25:00.000+00:00",
                 "2024-06-01T09:25:00.000+00:00 {'event_type':'ring'}", "unknown", "2024-06-01T09:25:00.000+00:00" })
-                State(h, "event.front_doorbell", state);
+                h.Push("event.front_doorbell", state);
             h.Until(() => Events(h, bell).Length == 4, "two rings");
             Assert.Equal(new[] { "anyEvent", "event_ring", "anyEvent", "event_ring" }, Events(h, bell));
         }
@@ -463,7 +453,7 @@ public class DevicesPart2Tests
             Assert.Equal("21.4 °C", h.Value(g, "sensor1Value"));
             Assert.Equal("72 %", h.Value(g, "sensor2Value"));
             Assert.Equal("icClimateRegular", h.Value(g, "tileIcon"));
-            State(h, "sensor.outdoor_humidity", "75");
+            h.Push("sensor.outdoor_humidity", "75");
             h.Until(() => h.Value(g, "sensor2Value") == "75 %", "the new value");
             // A member that leaves clears its row.
             h.Controller.ApplyConfiguration("ha_sensor_outdoor_humidity", new Dictionary<string, string> { { "_Group_", "" } });

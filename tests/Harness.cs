@@ -110,6 +110,22 @@ public sealed class Harness : IDisposable, IDriverLogger, IComponentLogger
         }
     }
 
+    // Pushes a state from the stand-in (a new entity id makes a new entity); JSON in it may be written with ' for ".
+    public void Push(string entityId, string state, string attributes = "")
+    {
+        Server.Command(("state " + entityId + " " + state + " " + attributes).Replace('\'', '"').TrimEnd());
+    }
+
+    // Applies a controller's settings as the host does: item, value, item, value ...
+    public void Apply(string controllerId, params string[] itemValues)
+    {
+        var settings = new Dictionary<string, string>();
+        for (int i = 0; i + 1 < itemValues.Length; i += 2) settings[itemValues[i]] = itemValues[i + 1];
+        Controller.ApplyConfiguration(controllerId, settings);
+    }
+
+    public int CallsSince(int from) { return Server.Lines.Skip(from).Count(l => l.StartsWith("call_service")); }
+
     // Whether the device list the host got holds this controller (it is published after the controllers are added).
     public bool Published(string controllerId)
     {

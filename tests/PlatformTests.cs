@@ -13,13 +13,6 @@ using Xunit;
 // online status and debug logging, tracing.
 public class PlatformTests
 {
-    private static void Set(Harness h, string controllerId, params string[] itemValues)
-    {
-        var settings = new Dictionary<string, string>();
-        for (int i = 0; i + 1 < itemValues.Length; i += 2) settings[itemValues[i]] = itemValues[i + 1];
-        h.Controller.ApplyConfiguration(controllerId, settings);
-    }
-
     private static string[] StepItems(Harness h, string controllerId, string stepId)
     {
         var step = h.Controller.GetFirstConfigurationStep(controllerId);
@@ -72,7 +65,7 @@ public class PlatformTests
             int configured = 0;
             h.Controller.StatusChanged += (s, e) => { if (e.ControllerId == "ha_switch_coffee_machine") Interlocked.Increment(ref configured); };
             Assert.Equal(new[] { "_Group_", "_ShowTile_", "_ShowInHome_" }, StepItems(h, "ha_switch_coffee_machine", "Switch"));
-            Set(h, "ha_switch_coffee_machine", "_Group_", "Kitchen", "_ShowTile_", "false");
+            h.Apply("ha_switch_coffee_machine", "_Group_", "Kitchen", "_ShowTile_", "false");
             h.Until(() => h.Published("ha_switchgroup_kitchen"), "the group with its first member");
             Assert.Contains("\"ha_switchgroup_kitchen\":{\"uxCategory\":\"Other\",\"name\":\"Kitchen\"", h.Value("$root", "platform:managedDevices"));
             Assert.Contains("showinroompage=\"#false\"", h.Value("ha_switch_coffee_machine", "extension:uiDefinition"));
@@ -83,36 +76,36 @@ public class PlatformTests
             Assert.Equal(DriverControllerStatus.ConfiguredStatus, h.Controller.GetStatus("ha_siren_alarm"));
 
             // Group names ignore case and runs of white space.
-            Set(h, "ha_input_boolean_guest_mode", "_Group_", "  kitchen ");
+            h.Apply("ha_input_boolean_guest_mode", "_Group_", "  kitchen ");
             h.Until(() => h.Value("ha_switchgroup_kitchen", "switch2Label") == "Guest Mode", "the second member");
             Assert.Equal("kitchen", Setting(h, "ha_input_boolean_guest_mode", "_Group_"));
 
             Assert.Equal(new[] { "_ShowAll_", "_ShowInRoom_", "_ShowInHome_" }, StepItems(h, "ha_switchgroup_kitchen", "SwitchGroup"));
             Assert.Equal("true", h.Value("ha_switchgroup_kitchen", "showAll"));
-            Set(h, "ha_switchgroup_kitchen", "_ShowAll_", "false", "_ShowInHome_", "true");
+            h.Apply("ha_switchgroup_kitchen", "_ShowAll_", "false", "_ShowInHome_", "true");
             h.Until(() => h.Value("ha_switchgroup_kitchen", "showAll") == "false"
                 && h.Value("ha_switchgroup_kitchen", "extension:uiDefinition").Contains("showinhomepage=\"#true\""), "showAll off, on Home");
 
             // A sensor group has no All row.
-            Set(h, "ha_sensor_outdoor_humidity", "_Group_", "Climate");
+            h.Apply("ha_sensor_outdoor_humidity", "_Group_", "Climate");
             h.Until(() => h.Controller.ControllerIds.Contains("ha_sensorgroup_climate"), "the sensor group");
             Assert.Equal(new[] { "_ShowInRoom_", "_ShowInHome_" }, StepItems(h, "ha_sensorgroup_climate", "SensorGroup"));
 
             // A kind that is not groupable takes a page title and ignores a group name.
             Assert.Equal(new[] { "_PageTitle_", "_ShowTile_", "_ShowInHome_" }, StepItems(h, "ha_vacuum_robot", "Vacuum"));
-            Set(h, "ha_vacuum_robot", "_PageTitle_", " Robbie ", "_Group_", "Kitchen");
+            h.Apply("ha_vacuum_robot", "_PageTitle_", " Robbie ", "_Group_", "Kitchen");
             h.Until(() => h.Value("ha_vacuum_robot", "mainPageTitle") == "Robbie", "the page title");
             Assert.DoesNotContain(h.Controller.ControllerIds, id => id.StartsWith("ha_vacuumgroup_"));
 
             Assert.Equal(new[] { "_PinCode_" }, StepItems(h, "ha_lock_back_door", "Lock"));
-            Set(h, "ha_lock_back_door", "_PinCode_", "1234");
+            h.Apply("ha_lock_back_door", "_PinCode_", "1234");
             h.Do("ha_lock_back_door", "lock:unlock");
             h.Call("call_service lock.unlock lock.back_door {\"code\":\"1234\"}");
 
             // The group goes when its last member leaves.
-            Set(h, "ha_switch_coffee_machine", "_Group_", "");
+            h.Apply("ha_switch_coffee_machine", "_Group_", "");
             h.Until(() => h.Value("ha_switchgroup_kitchen", "switch1Label") == "Guest Mode", "one member left");
-            Set(h, "ha_input_boolean_guest_mode", "_Group_", "");
+            h.Apply("ha_input_boolean_guest_mode", "_Group_", "");
             h.Until(() => !h.Controller.ControllerIds.Contains("ha_switchgroup_kitchen"), "the group removed");
             Assert.DoesNotContain("ha_switchgroup_kitchen", h.Value("$root", "platform:managedDevices"));
             Assert.Equal(1, configured);
@@ -124,15 +117,15 @@ public class PlatformTests
     {
         using (var h = new Harness())
         {
-            Set(h, "ha_switch_coffee_machine", "_Group_", "Living-Room");
-            Set(h, "ha_input_boolean_guest_mode", "_Group_", "living room");
-            Set(h, "ha_siren_alarm", "_Group_", "Küche");
+            h.Apply("ha_switch_coffee_machine", "_Group_", "Living-Room");
+            h.Apply("ha_input_boolean_guest_mode", "_Group_", "living room");
+            h.Apply("ha_siren_alarm", "_Group_", "Küche");
             h.Until(() => new[] { "ha_switchgroup_living_room_b7af2b88", "ha_switchgroup_living_room", "ha_sirengroup_k_che_e34b7ca1" }
                 .All(h.Controller.ControllerIds.Contains), "three groups");
 
             for (int i = 0; i < 31; i++) h.Server.Command("state switch.s" + i.ToString("00") + " off {\"friendly_name\":\"S" + i.ToString("00") + "\"}");
             h.Until(() => h.Controller.ControllerIds.Contains("ha_switch_s30"), "31 switches");
-            for (int i = 0; i < 31; i++) Set(h, "ha_switch_s" + i.ToString("00"), "_Group_", "Many");
+            for (int i = 0; i < 31; i++) h.Apply("ha_switch_s" + i.ToString("00"), "_Group_", "Many");
             h.Until(() => h.Logged("Switch group \"Many\" has 31 switches; only the first 30 (by name) are shown"), "the cap");
             h.Until(() => h.Value("ha_switchgroup_many", "switch30Label") == "S29", "row 30");
             Assert.Null(h.Value("ha_switchgroup_many", "switch31Label"));
@@ -147,10 +140,10 @@ public class PlatformTests
         using (var h = new Harness())
         {
             id = h.DriverId;
-            Set(h, "ha_switch_coffee_machine", "_Group_", "Kitchen", "_ShowTile_", "false");
+            h.Apply("ha_switch_coffee_machine", "_Group_", "Kitchen", "_ShowTile_", "false");
             h.Until(() => h.Controller.ControllerIds.Contains("ha_switchgroup_kitchen"), "the group");
-            Set(h, "ha_switchgroup_kitchen", "_ShowAll_", "false");
-            Set(h, "ha_vacuum_robot", "_PageTitle_", "Robbie", "_ShowInHome_", "true");
+            h.Apply("ha_switchgroup_kitchen", "_ShowAll_", "false");
+            h.Apply("ha_vacuum_robot", "_PageTitle_", "Robbie", "_ShowInHome_", "true");
             Wait(h, id, "_ShadeGroups.txt", "ha_switchgroup_kitchen\t010\tKitchen");
             Wait(h, id, "_Devices.txt", "switch.coffee_machine\tOutlet\t0\t0\tKitchen\t00\tCoffee Machine");
             Wait(h, id, "_Devices.txt", "vacuum.robot\tVacuum\t0\t0\tRobbie\t11\tRobot");
@@ -159,7 +152,7 @@ public class PlatformTests
 
             // Nothing is written when nothing changed; a tab in a name is saved as a space.
             h.DebugOn = true;
-            Set(h, "ha_vacuum_robot", "_PageTitle_", "Robbie");
+            h.Apply("ha_vacuum_robot", "_PageTitle_", "Robbie");
             h.Until(() => h.Logged("Saved lists: unchanged, nothing written"), "an unchanged save");
             h.Server.Command("state switch.coffee_machine off {\"friendly_name\":\"Coffee\\tMaker\"}");
             Wait(h, id, "_Devices.txt", "Kitchen\t00\tCoffee Maker\n");
@@ -230,9 +223,9 @@ public class PlatformTests
         using (var h = new Harness())
         {
             id = h.DriverId;
-            Set(h, "ha_switch_coffee_machine", "_Group_", "Kitchen");
-            Set(h, "ha_input_boolean_guest_mode", "_Group_", "Kitchen");
-            Set(h, "ha_vacuum_robot", "_PageTitle_", "Robbie");
+            h.Apply("ha_switch_coffee_machine", "_Group_", "Kitchen");
+            h.Apply("ha_input_boolean_guest_mode", "_Group_", "Kitchen");
+            h.Apply("ha_vacuum_robot", "_PageTitle_", "Robbie");
             Wait(h, id, "_Devices.txt", "Robbie");
             Wait(h, id, "_Devices.txt", "guest_mode\tToggle\t0\t0\tKitchen");
             files = Files(id);
