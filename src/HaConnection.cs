@@ -145,6 +145,8 @@ public class HaConnection
             _running = true;
             _retryMs = MinRetryMs;
         }
+        // A retry still pending for the old settings would tear the new connection down
+        Timers.Stop(ref _reconnectTimer);
         Reconnect();
     }
 
