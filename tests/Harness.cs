@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
@@ -125,6 +127,16 @@ public sealed class Harness : IDisposable, IDriverLogger, IComponentLogger
     }
 
     public int CallsSince(int from) { return Server.Lines.Skip(from).Count(l => l.StartsWith("call_service")); }
+
+    // A port nothing listens on, so the driver keeps retrying its connection.
+    public static string DeadPort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port.ToString();
+    }
 
     // Whether the device list the host got holds this controller (it is published after the controllers are added).
     public bool Published(string controllerId)

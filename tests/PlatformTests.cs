@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -39,16 +37,6 @@ public class PlatformTests
     private static void WriteBack(Dictionary<string, string> files)
     {
         foreach (var file in files) File.WriteAllText(file.Key, file.Value);
-    }
-
-    // A port nothing listens on: the driver restores its saved list and keeps trying to connect.
-    private static string DeadPort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port.ToString();
     }
 
     private static void Wait(Harness h, string driverId, string suffix, string text)
@@ -161,7 +149,7 @@ public class PlatformTests
         WriteBack(files);
         using (var h = new Harness(id, connect: false))
         {
-            h.Configure("127.0.0.1", DeadPort(), Harness.Token);
+            h.Configure("127.0.0.1", Harness.DeadPort(), Harness.Token);
             h.Until(() => h.Controller.ControllerIds.Contains("ha_switchgroup_kitchen"), "the restored devices and groups");
             // The restored devices are published first, then set offline until Home Assistant is connected.
             h.Until(() => h.Logged("saved devices offline until Home Assistant is connected"), "offline");
@@ -196,7 +184,7 @@ public class PlatformTests
         });
         using (var h = new Harness(id, connect: false))
         {
-            h.Configure("127.0.0.1", DeadPort(), Harness.Token);
+            h.Configure("127.0.0.1", Harness.DeadPort(), Harness.Token);
             h.Until(() => h.Published("ha_switchgroup_hall"), "the restored devices");
             string devices = h.Value("$root", "platform:managedDevices");
             Assert.Contains("\"ha_light_a\":{\"uxCategory\":\"Light\",\"name\":\"A\",\"manufacturer\":\"Home Assistant\",\"model\":\"Switched Light\"", devices);

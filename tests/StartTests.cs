@@ -43,11 +43,7 @@ public class StartTests
     {
         using (var h = new Harness(connect: false))
         {
-            var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            closed.Start();
-            string closedPort = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port.ToString();
-            closed.Stop();
-            h.Configure("127.0.0.1", closedPort, Harness.Token);
+            h.Configure("127.0.0.1", Harness.DeadPort(), Harness.Token);
             h.Until(() => h.Logged("Reconnecting in 2 s"), "two retries");
             h.Configure("127.0.0.1", h.Port.ToString(), Harness.Token);
             h.Until(() => h.Value("$root", "onlineIndicator:isOnline") == "true", "online");
