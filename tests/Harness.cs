@@ -158,8 +158,9 @@ public sealed class Harness : IDisposable, IDriverLogger, IComponentLogger
         Server.Stop();
         Console.SetOut(_console);
         Console.SetError(_error);
-        foreach (var file in Directory.GetFiles("/nvram", "HomeAssistant_" + DriverId + "_*"))
-            File.Delete(file);
+        if (Directory.Exists("/nvram"))
+            foreach (var file in Directory.GetFiles("/nvram", "HomeAssistant_" + DriverId + "_*"))
+                File.Delete(file);
     }
 
     public IComponentLogger GetComponentLogger(string prefix, string name) { return this; }
