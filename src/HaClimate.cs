@@ -208,12 +208,9 @@ public class HaClimate : HaMemberDevice, IHasCapabilities
             // A state arriving within the hold after a user setpoint change would otherwise snap
             // the dial back to the old value before Home Assistant has applied the new one.
             held = System.DateTime.UtcNow < _holdUntil;
-            if (held)
-            {
-                // Only the newest held state is kept; earlier ones are overwritten and never
-                // applied.
-                _heldState = state;
-            }
+            // Only the newest held state is kept; earlier ones are overwritten and never applied,
+            // and a state applied after the hold drops it, so the timer can't replay it.
+            _heldState = held ? state : null;
         }
         if (held)
         {

@@ -212,9 +212,10 @@ public class HaFan : HaMemberDevice, IHasCapabilities
         lock (_lock)
         {
             // A state that arrives while a hold is running is kept and applied once the hold has
-            // ended, so the control does not jump back to the value from before the write.
+            // ended, so the control does not jump back to the value from before the write. A state
+            // applied after the hold drops the held one, so the timer can't replay it over this one.
             held = DateTime.UtcNow < _holdUntil;
-            if (held) _heldState = state;
+            _heldState = held ? state : null;
         }
         Apply(state, !held);
         // Restarting the timer means only the last state received during a hold is applied.

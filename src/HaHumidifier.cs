@@ -157,8 +157,8 @@ public class HaHumidifier : HaMemberDevice, IHasCapabilities
             // The hold window is set by SetTarget and renewed by SendPending, so it lasts 2.5
             // seconds from the last slider move or send, whichever is later.
             held = DateTime.UtcNow < _holdUntil;
-            if (held)
-                _heldState = state;
+            // A state applied after the hold drops the held one, so the timer can't replay it.
+            _heldState = held ? state : null;
         }
 
         // When held, the target is skipped but everything else is still pushed.

@@ -254,6 +254,8 @@ public class HaLight : HaDevice
                     _feedbackTimer = new CTimer(o => ApplyHeldState(), left);
                 return;
             }
+            // A state applied after the hold drops the held one, so the timer can't replay it.
+            _heldState = null;
         }
 
         Apply(state);

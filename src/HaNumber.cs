@@ -179,7 +179,7 @@ public class HaNumber : HaMemberDevice, IHasCapabilities
             // During the hold only the state text is taken; the number is kept for ApplyHeldState,
             // and only the latest held state survives.
             applyValue = DateTime.UtcNow >= _holdUntil;
-            if (!applyValue) { _heldState = state; }         // Shown once the hold ends
+            _heldState = applyValue ? null : state;          // Shown once the hold ends; an applied state drops it
         }
 
         Apply(state, applyValue);

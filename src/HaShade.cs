@@ -334,6 +334,8 @@ public class HaShade : HaMemberDevice, IHasCapabilities
             }
             else
             {
+                // A state applied after the hold drops the held one, so the timer can't replay it.
+                _heldState = null;
                 _position = state?.CurrentPosition;
             }
         }

@@ -204,10 +204,9 @@ public class HaWaterHeater : HaMemberDevice, IHasCapabilities
         lock (_lock)
         {
             held = DateTime.UtcNow < _holdUntil;
-            if (held)
-            {
-                _heldState = state;
-            }
+            // A report applied after the hold drops the held one, so the timer can't replay an
+            // older setpoint over it.
+            _heldState = held ? state : null;
         }
         // The report is always applied, even while held; during the hold only the setpoint is left
         // alone, so power, mode, away and the temperature shown keep following the hub.

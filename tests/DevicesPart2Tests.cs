@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 // Device jobs, part 2, each through EntryPoint and the stand-in server. JSON in these strings is written with ' for ".
@@ -50,6 +51,19 @@ public class DevicesPart2Tests
     static string[] Events(Harness h, string id)
     {
         return h.Changes.Where(c => c.StartsWith("event " + id + " ")).Select(c => c.Substring(7 + id.Length)).ToArray();
+    }
+
+    // Just after a send: a state comes late in its hold, a newer one just after the hold. The newer one stays,
+    // and the hold's timer does not put the older one back over it.
+    static void NewerStateStays(Harness h, string id, int holdMs, string entityId, string held, string newer, string property, string value)
+    {
+        Thread.Sleep(holdMs - 400);
+        h.Server.Command(J("state " + entityId + " " + held));
+        Thread.Sleep(700);
+        h.Server.Command(J("state " + entityId + " " + newer));
+        h.Until(() => h.Value(id, property) == value, "the newer state");
+        Thread.Sleep(holdMs + 300);
+        Assert.Equal(value, h.Value(id, property));
     }
 
     // The page a device got: the UI definition file as it is.
@@ -103,6 +117,9 @@ public class DevicesPart2Tests
             h.Until(() => h.Value(id, "status") == "Opening", "Opening");
             Assert.Equal("100", h.Value(id, "position"));
             h.Until(() => h.Value(id, "position") == "70", "the held position", 5000);
+            Sends(h, id, "position", 30, "{'position':30}");
+            NewerStateStays(h, id, 3000, "valve.radiator_main", "open {'current_position':40,'supported_features':15}",
+                "open {'current_position':80,'supported_features':15}", "position", "80");
         }
     }
 
@@ -159,6 +176,8 @@ public class DevicesPart2Tests
             Runs(h, ac, "setPreset", "climate.set_preset_mode climate.living_room_ac {'preset_mode':'eco'}", "value", "Eco");
             // A single target, clamped to max_temp.
             Sends(h, ac, "setpointCool", 40, "climate.set_temperature climate.living_room_ac {'temperature':30.0}");
+            const string acState = "cool {'hvac_modes':['off','cool','heat'],'min_temp':16,'max_temp':30,'current_temperature':24.5,'supported_features':385,";
+            NewerStateStays(h, ac, 2500, "climate.living_room_ac", acState + "'temperature':22}", acState + "'temperature':25}", "setpointCool", "25");
             h.Push("climate.living_room_ac", "heat", "{'hvac_modes':['off','cool','heat'],'min_temp':16,'max_temp':30,"
                 + "'current_temperature':19,'temperature':23,'supported_features':385}");
             h.Until(() => h.Value(ac, "status") == "Heat 23° · now 19°", "the new state", 6000);
@@ -216,6 +235,8 @@ public class DevicesPart2Tests
             Assert.Equal("66", h.Value(id, "percentage"));
             h.Until(() => h.Value(id, "percentage") == "100", "the held percentage", 4000);
             Runs(h, id, "setSpeed", "{'percentage':33}", "value", "1");
+            const string fan = "{'percentage_step':33.333333333333336,'supported_features':63,'preset_modes':['auto'],'direction':'forward','oscillating':true,";
+            NewerStateStays(h, id, 1500, "fan.bedroom_ceiling", "on " + fan + "'percentage':100}", "on " + fan + "'percentage':67}", "percentage", "67");
             // A dragged percentage sends only where it settles; 0 turns the fan off.
             int mark = h.Mark;
             Set(h, id, "percentage", 30);
@@ -254,6 +275,8 @@ public class DevicesPart2Tests
             // Sent rounded, once the slider stops.
             Set(h, id, "targetHumidity", 52);
             Sends(h, id, "targetHumidity", 55.4, "humidifier.set_humidity humidifier.bedroom {'humidity':55.0}");
+            const string on = "on {'min_humidity':30,'max_humidity':80,'available_modes':['normal','eco'],'current_humidity':38,'supported_features':1,";
+            NewerStateStays(h, id, 2500, "humidifier.bedroom", on + "'humidity':45}", on + "'humidity':50}", "targetHumidity", "50");
             Sends(h, id, "mode", "eco", "humidifier.set_mode humidifier.bedroom {'mode':'eco'}");
             h.Push("humidifier.bedroom", "on", "{'current_humidity':52,'humidity':40,'action':'drying','supported_features':1}");
             h.Until(() => h.Value(id, "status") == "Drying to 40 % · now 52 %", "drying", 5000);
@@ -274,6 +297,8 @@ public class DevicesPart2Tests
             const string id = "ha_water_heater_boiler";
             Assert.Equal("Eco · 55° · now 50°", h.Value(id, "status"));
             Sends(h, id, "setpointHeat", 52, "water_heater.set_temperature water_heater.boiler {'temperature':52.0}");
+            const string eco = "eco {'operation_list':['eco','electric','performance','off'],'operation_mode':'eco','current_temperature':50,'supported_features':15,";
+            NewerStateStays(h, id, 2500, "water_heater.boiler", eco + "'temperature':55}", eco + "'temperature':48}", "setpointHeat", "48");
             Sends(h, id, "operationMode", "performance", "water_heater.set_operation_mode water_heater.boiler {'operation_mode':'performance'}");
             Sends(h, id, "isOn", false, "water_heater.turn_off water_heater.boiler {}");
             Sends(h, id, "awayMode", true, "water_heater.set_away_mode water_heater.boiler {'away_mode':true}");
@@ -296,6 +321,8 @@ public class DevicesPart2Tests
             Assert.Equal("75.0 cm", h.Value(id, "status"));
             Assert.Equal("25", h.Value(id, "percent"));
             Runs(h, id, "setValue", "number.set_value number.desk_height {'value':80.5}", "value", 80.3);
+            const string cm = " {'min':60,'max':120,'step':0.5,'unit_of_measurement':'cm'}";
+            NewerStateStays(h, id, 2000, "number.desk_height", "75.0" + cm, "100.0" + cm, "valueText", "100.0 cm");
             Sends(h, id, "percent", 50, "number.set_value number.desk_height {'value':90.0}");
             Sends(h, id, "isAboveMin", false, "number.set_value number.desk_height {'value':60.0}");
             Runs(h, "ha_input_number_target_volume", "setValue", "input_number.set_value input_number.target_volume {'value':40.0}", "value", 42);
