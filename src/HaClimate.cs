@@ -598,7 +598,10 @@ public class HaClimate : HaMemberDevice, IHasCapabilities
                 _ui.Repush(new[] { "setpointHeat", "setpointCool", "setpointAuto" });
             }
         }
-        SetStatus(StatusText());
+        if (SetStatus(StatusText()))
+        {
+            NotifyChanged();
+        }
     }
 
     private void SetRange(double low, double high)

@@ -57,6 +57,7 @@ public class HaFan : HaMemberDevice, IHasCapabilities
     private double? _pendingPercentage;
     private DateTime _holdUntil = DateTime.MinValue;
     private HaEntityState _heldState;
+    private HaEntityState _reported;                          // the last state Home Assistant reported, shown again when a call is declined
 
     private readonly RestartableTimer _sendTimer;
     private readonly RestartableTimer _heldTimer;
@@ -246,6 +247,7 @@ public class HaFan : HaMemberDevice, IHasCapabilities
         var a = state == null ? null : state.Attributes;
         lock (_lock)
         {
+            _reported = state;
             _state = state == null ? null : state.State;
             // A missing supported_features counts as 0, meaning no optional features.
             _features = (long)(HaAttributes.NumberOf(a, "supported_features") ?? 0.0);
@@ -398,8 +400,11 @@ public class HaFan : HaMemberDevice, IHasCapabilities
             _recheck.Restart();
             return true;
         }
-        // A declined call re-pushes at once, so a control the user moved does not keep showing a
-        // value that was never applied.
+        // A declined call puts back the last reported state and re-pushes at once, so a control the
+        // user moved, or a speed held for the call, does not keep showing a value that was never
+        // applied.
+        Apply(_reported, true);
+        Refresh();
         PushWritable();
         return false;
     }

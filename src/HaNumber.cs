@@ -47,6 +47,9 @@ public class HaNumber : HaMemberDevice, IHasCapabilities
     // The entity's state -> shown as the tile's status.
     private string _state;
 
+    // The last state Home Assistant reported -> shown again when a request fails.
+    private HaEntityState _reported;
+
     /// <summary>A value waiting out the settling pause, on the Home Assistant scale.</summary>
     private double? _pending;
     private DateTime _holdUntil = DateTime.MinValue;
@@ -217,6 +220,7 @@ public class HaNumber : HaMemberDevice, IHasCapabilities
         lock (_lock)
         {
             // The state text is always updated, so Unavailable shows even while a value is held.
+            _reported = state;
             _state = state != null ? state.State : null;
             if (value)
             {
@@ -286,8 +290,9 @@ public class HaNumber : HaMemberDevice, IHasCapabilities
         }
         else
         {
-            // On failure the gauge and switch are pushed again straight away so the app drops the
-            // level the user set.
+            // On failure the level Home Assistant last reported is taken back, and the gauge and
+            // switch are pushed again straight away so the app drops the level the user set.
+            Apply(_reported, true);
             PushWritable();                                  // The request failed, the level did not change
         }
     }

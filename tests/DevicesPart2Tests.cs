@@ -335,6 +335,14 @@ public class DevicesPart2Tests
             Sends(h, g, "number1Percent", 100, "number.set_value number.desk_height {'value':120.0}");
             Assert.Equal(2, h.CallsSince(mark));
             h.Until(() => h.Value(g, "status") == "120.0 cm · 100 %", "the summary");
+
+            // A level that could not be sent goes back to the one Home Assistant last reported.
+            h.Server.Stop();
+            h.Until(() => h.Value("$root", "onlineIndicator:isOnline") == "false", "offline");
+            Set(h, id, "percent", 10);
+            Assert.Equal("66.0 cm", h.Value(id, "valueText"));
+            h.Until(() => h.Logged("dropped number.set_value number.desk_height"), "the dropped call");
+            h.Until(() => h.Value(id, "valueText") == "100.0 cm", "the reported level", 2000);
         }
     }
 
