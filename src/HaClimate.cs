@@ -81,6 +81,8 @@ public class HaClimate : HaMemberDevice, IHasCapabilities
     private bool _clamped;
     private System.DateTime _holdUntil = System.DateTime.MinValue;
     private HaEntityState _heldState;
+    // The last state Home Assistant reported, taken back when a call fails.
+    private HaEntityState _reported;
 
     private readonly RestartableTimer _sendTimer;
     private readonly RestartableTimer _heldTimer;
@@ -258,6 +260,7 @@ public class HaClimate : HaMemberDevice, IHasCapabilities
         }
         lock (_lock)
         {
+            _reported = state;
             _mode = mode;
             _action = HaAttributes.TextOf(a, "hvac_action");
             _current = HaAttributes.NumberOf(a, "current_temperature");
@@ -618,11 +621,13 @@ public class HaClimate : HaMemberDevice, IHasCapabilities
         if (CallService(service, data))
         {
             // A successful call restarts a 5 s recheck that re-pushes the writable values; a
-            // failed call re-pushes at once so the screen drops the unsent choice.
+            // failed call takes back the last reported state and re-pushes at once so the screen
+            // drops the unsent choice.
             _recheck.Restart();
         }
         else
         {
+            Apply(_reported, true);
             PushWritable();
         }
     }

@@ -43,6 +43,7 @@ public class HaShade : HaMemberDevice, IHasCapabilities
     readonly object _lock = new object();
 
     int? _position;
+    int? _reported;   // the position Home Assistant last reported, taken back when a send fails
     int? _pending;
     DateTime _holdUntil = DateTime.MinValue;
     HaEntityState _heldState;
@@ -96,7 +97,7 @@ public class HaShade : HaMemberDevice, IHasCapabilities
 
         // An entity without a current position starts with a null position, which shows as 0 and
         // leaves IsOpen to the status.
-        _position = initialState?.CurrentPosition;
+        _position = _reported = initialState?.CurrentPosition;
         PushPosition();
         // Set last, after every property, command and initial value has been added.
         _ui.Registered = true;
@@ -311,8 +312,8 @@ public class HaShade : HaMemberDevice, IHasCapabilities
             return;
         }
         // Cleared under the lock so the text, slider and isOpen all show the no-position form
-        // together.
-        lock (_lock) { _position = null; }
+        // together, and a failed send has no older position to take back.
+        lock (_lock) { _position = _reported = null; }
         PushPosition();
     }
 
@@ -325,6 +326,7 @@ public class HaShade : HaMemberDevice, IHasCapabilities
         lock (_lock)
         {
             before = _position;
+            _reported = state?.CurrentPosition;
             // While the hold runs, the incoming state is kept rather than applied; only the newest
             // held state survives, since each one replaces the last.
             held = DateTime.UtcNow < _holdUntil;
@@ -415,7 +417,14 @@ public class HaShade : HaMemberDevice, IHasCapabilities
             _recheck.Restart();
             return;
         }
-        // The call failed, so the writable controls are put back from the current values.
+        // The call failed, so the position Home Assistant last reported is taken back and the
+        // writable controls are put back from it.
+        lock (_lock) { _position = _reported; }
+        using (PropertyChangeTracker.StartBatchedUpdate())
+        {
+            PushPosition();
+        }
+        NotifyChanged();
         PushWritable();
     }
 

@@ -120,6 +120,14 @@ public class DevicesPart2Tests
             Sends(h, id, "position", 30, "{'position':30}");
             NewerStateStays(h, id, 3000, "valve.radiator_main", "open {'current_position':40,'supported_features':15}",
                 "open {'current_position':80,'supported_features':15}", "position", "80");
+
+            // A position that could not be sent goes back to what is known: nothing, once the connection is lost.
+            h.Server.Stop();
+            h.Until(() => h.Value(id, "position") == "0", "the position cleared");
+            Set(h, id, "position", 10);
+            Assert.Equal("10", h.Value(id, "position"));
+            h.Until(() => h.Logged("dropped valve.set_valve_position valve.radiator_main"), "the dropped call");
+            h.Until(() => h.Value(id, "position") == "0", "no position", 2000);
         }
     }
 
@@ -192,6 +200,13 @@ public class DevicesPart2Tests
             Sends(h, hall, "setpointHeat", 18, "climate.set_temperature climate.hall {'target_temp_low':18.0,'target_temp_high':24.0}");
             Runs(h, hall, "setTemperatureRange", "{'target_temp_low':19.0,'target_temp_high':26.0}", "low", 19, "high", 26);
             Sends(h, hall, "targetHumidity", 50, "climate.set_humidity climate.hall {'humidity':50.0}");
+
+            // A setpoint that could not be sent goes back to the one Home Assistant last reported.
+            h.Server.Stop();
+            h.Until(() => h.Value("$root", "onlineIndicator:isOnline") == "false", "offline");
+            Set(h, ac, "setpointHeat", 26);
+            h.Until(() => h.Logged("dropped climate.set_temperature climate.living_room_ac"), "the dropped call");
+            h.Until(() => h.Value(ac, "status") == "Heat 23° · now 19°", "the reported setpoint", 2000);
         }
     }
 
