@@ -6,9 +6,9 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// The device jobs of part 1: lights, locks, garage doors, switches and sirens (with their groups), buttons (with
-// their group), remotes and vacuums, each through EntryPoint and the Home Assistant stand-in.
-public class DevicesPart1Tests
+// The jobs of devices switched, locked, opened or pressed: lights, locks, garage doors, switches and sirens (with
+// their groups), buttons (with their group), remotes and vacuums, each through EntryPoint and the Home Assistant stand-in.
+public class OnOffDeviceTests
 {
     private const string ColourAndWhite = "{'supported_color_modes':['color_temp','hs'],";
 

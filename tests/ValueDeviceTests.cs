@@ -7,8 +7,9 @@ using System.Reflection;
 using System.Threading;
 using Xunit;
 
-// Device jobs, part 2, each through EntryPoint and the stand-in server. JSON in these strings is written with ' for ".
-public class DevicesPart2Tests
+// The jobs of devices that set or show a value (shades, valves, climate, fans, humidifiers, water heaters, numbers,
+// selects, to-do lists, sensors), each through EntryPoint and the stand-in server. JSON in these strings is written with ' for ".
+public class ValueDeviceTests
 {
     static string J(string text) { return text.Replace('\'', '"'); }
 
