@@ -57,11 +57,9 @@ public class GroupSettings : ChildSettings
         // Kinds with an empty ShowAllTitle never offer this item, but the field is still read and
         // written, so a stored value survives.
         if (_kind.ShowAllTitle.Length > 0)
-            items.Add(BoolItem(ShowAllItem, _kind.ShowAllTitle, _kind.ShowAllDescription, true, _showAll));
-        // The defaults passed here match DefaultShowInRoom and DefaultShowInHome; keep the two in
-        // step.
-        items.Add(BoolItem(ShowInRoomItem, "Show in Room", "Show the group's tile in its room", true, _showInRoom));
-        items.Add(BoolItem(ShowInHomeItem, "Show in Home", "Show the group's tile on the Home page", false, _showInHome));
+            items.Add(BoolItem(ShowAllItem, _kind.ShowAllTitle, _kind.ShowAllDescription, DefaultShowAll, _showAll));
+        items.Add(BoolItem(ShowInRoomItem, "Show in Room", "Show the group's tile in its room", DefaultShowInRoom, _showInRoom));
+        items.Add(BoolItem(ShowInHomeItem, "Show in Home", "Show the group's tile on the Home page", DefaultShowInHome, _showInHome));
 
         return items.ToArray();
     }

@@ -32,7 +32,7 @@ public class HaButtonGroup : HaGroup
     {
         // The thirty rows here match the thirty fixed property and command sets below. Changing
         // one count without the other leaves rows unreachable or indexes past the row arrays.
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < MaxMembers; i++)
         {
             // Slots past the end of the list get a default pair, whose Value is null. The cast
             // below then fails and the slot is blanked, so rows left over from a longer, earlier

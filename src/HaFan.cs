@@ -294,7 +294,7 @@ public class HaFan : HaMemberDevice, IHasCapabilities
         _ui.PushBool("showSlider", segments == 0);
         // At most one showSpeed flag is true, so the page shows one segmented control, or none
         // when the slider is shown.
-        for (int n = 2; n <= MaxSegments; n++) _ui.PushBool("showSpeed" + n, segments == n);
+        for (int n = MinSegments; n <= MaxSegments; n++) _ui.PushBool("showSpeed" + n, segments == n);
         _ui.PushBool("isOn", isOn);
         _ui.PushNumber("percentage", percentage);
         if (segments > 0)
@@ -424,7 +424,7 @@ public class HaFan : HaMemberDevice, IHasCapabilities
         _ui.AddBool("isOn", false);
         _ui.AddNumber("percentage", 0, 100, 1, 0);
         _ui.AddBool("showSlider", false);
-        for (int n = 2; n <= MaxSegments; n++)
+        for (int n = MinSegments; n <= MaxSegments; n++)
         {
             _ui.AddOptions("speed" + n, SegmentOptions(n), "0");
             _ui.AddBool("showSpeed" + n, false);
@@ -444,7 +444,7 @@ public class HaFan : HaMemberDevice, IHasCapabilities
     {
         _ui.AddSetter("isOn", DriverEntityValueType.Boolean, delegate (DriverEntityValue v) { SetOn(RuntimeUi.BoolArg(v)); });
         _ui.AddSetter("percentage", DriverEntityValueType.Number, delegate (DriverEntityValue v) { SetPercentage(RuntimeUi.NumberArg(v)); });
-        for (int n = 2; n <= MaxSegments; n++)
+        for (int n = MinSegments; n <= MaxSegments; n++)
             _ui.AddSetter("speed" + n, DriverEntityValueType.String, delegate (DriverEntityValue v) { SetSegment(SegmentArg(v)); });
         _ui.AddSetter("oscillating", DriverEntityValueType.Boolean, delegate (DriverEntityValue v)
         {

@@ -251,7 +251,7 @@ public class HaLock : HaDevice
             // Ticks are 100 ns, so dividing by 10000 gives milliseconds; a lock we sent 12 s
             // before HA reports Locked gives LockedRemotely, one 40 s before gives Locked.
             bool remote = _lastCommandTicks != 0 && _lastCommandLock == locked
-                && (System.DateTime.UtcNow.Ticks - _lastCommandTicks) / 10000 < RemoteWindowMs;
+                && (System.DateTime.UtcNow.Ticks - _lastCommandTicks) / System.TimeSpan.TicksPerMillisecond < RemoteWindowMs;
             evt = new Definitions.LockEvent(locked ? (remote ? Definitions.LockEventType.LockedRemotely : Definitions.LockEventType.Locked)
                                                    : (remote ? Definitions.LockEventType.UnlockedRemotely : Definitions.LockEventType.Unlocked),
                                             ChangedBy(state));

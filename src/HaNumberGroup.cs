@@ -28,7 +28,7 @@ public class HaNumberGroup : HaGroup
     /// Thirty fixed rows; the page's properties are registered for all of them whether or not a
     /// member fills them.
     /// </summary>
-    private readonly HaNumber[] _rowNumber = new HaNumber[30];
+    private readonly HaNumber[] _rowNumber = new HaNumber[MaxMembers];
     private readonly RestartableTimer _recheck;
     private readonly List<string> _writableIds = new List<string>();
 
@@ -42,7 +42,7 @@ public class HaNumberGroup : HaGroup
                             (id, c) => AddCommand(this, id, c), (id, v) => NotifyPropertyChanged(id, v));
         _recheck = new RestartableTimer(RecheckMs, PushRowValues);
 
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < MaxMembers; i++)
         {
             AddRow(i);
         }
@@ -52,7 +52,7 @@ public class HaNumberGroup : HaGroup
 
     protected override void SetRows(List<KeyValuePair<string, IGroupMember>> members)
     {
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < MaxMembers; i++)
         {
             // Rows past the member count, or members that are not numbers, are left empty and
             // hidden.

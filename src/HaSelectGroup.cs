@@ -26,9 +26,9 @@ public class HaSelectGroup : HaGroup
     /// These three arrays are sized to the 30 property and command sets declared below, and all row
     /// loops run to 30. The sizes, the loops and the declared IDs must change together.
     /// </summary>
-    private readonly HaSelect[] _rowSelect = new HaSelect[30];
-    private readonly string[] _rowLabel = new string[30];
-    private readonly SelectOptionItem[][] _rowOptions = new SelectOptionItem[30][];
+    private readonly HaSelect[] _rowSelect = new HaSelect[MaxMembers];
+    private readonly string[] _rowLabel = new string[MaxMembers];
+    private readonly SelectOptionItem[][] _rowOptions = new SelectOptionItem[MaxMembers][];
 
     public HaSelectGroup(string controllerId, string name, Func<IList<string>, string, bool> send,
                          string uiDefinitionPath, IComponentLogger logger)
@@ -36,7 +36,7 @@ public class HaSelectGroup : HaGroup
     {
         // Every row starts with an empty label and an empty options array, never null. The change
         // checks in PushRow and the UI getters rely on this before SetRows first runs.
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < MaxMembers; i++)
         {
             _rowLabel[i] = "";
             _rowOptions[i] = new SelectOptionItem[0];
@@ -45,7 +45,7 @@ public class HaSelectGroup : HaGroup
 
     protected override void SetRows(List<KeyValuePair<string, IGroupMember>> members)
     {
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < MaxMembers; i++)
         {
             // Only the first 30 members are used, and any further ones are dropped. A member that
             // is not an HaSelect leaves its row empty (no entity, blank name) but still takes up

@@ -19,7 +19,7 @@ public class HaSensorGroup : HaGroup
     /// Holds each row's icon. It is kept here rather than in the base row arrays because only the
     /// summary tile reads it, and only slot 0.
     /// </summary>
-    private readonly string[] _rowIcon = new string[30];
+    private readonly string[] _rowIcon = new string[MaxMembers];
 
     public HaSensorGroup(string controllerId, string name, Func<IList<string>, string, bool> send,
         string uiDefinitionPath, IComponentLogger logger)
@@ -27,7 +27,7 @@ public class HaSensorGroup : HaGroup
     {
         // Start every slot as "" rather than null. UpdateSummary reads _rowIcon[0].Length and can
         // run before SetRows has filled the row.
-        for (var i = 0; i < 30; i++)
+        for (var i = 0; i < MaxMembers; i++)
             _rowIcon[i] = "";
     }
 
@@ -39,7 +39,7 @@ public class HaSensorGroup : HaGroup
     /// </summary>
     protected override void SetRows(List<KeyValuePair<string, IGroupMember>> members)
     {
-        for (var i = 0; i < 30; i++)
+        for (var i = 0; i < MaxMembers; i++)
         {
             // The bounds check comes first, so an empty list clears every row and never indexes
             // members.

@@ -19,11 +19,11 @@ public class HaShadeGroup : HaGroup
     /// All per-slot arrays hold 30 entries. This size must match the loops and the 30 declared
     /// shadeN properties.
     /// </summary>
-    private readonly bool[] _rowCanStop = new bool[30];
-    private readonly bool[] _rowWater = new bool[30];
+    private readonly bool[] _rowCanStop = new bool[MaxMembers];
+    private readonly bool[] _rowWater = new bool[MaxMembers];
     private readonly bool _valves;
     private readonly RuntimeUi _ui;
-    private readonly HaShade[] _rowShade = new HaShade[30];
+    private readonly HaShade[] _rowShade = new HaShade[MaxMembers];
     /// <summary>
     /// This is the delay, in milliseconds, after the last slider command before the writable values
     /// are re-sent.
@@ -70,7 +70,7 @@ public class HaShadeGroup : HaGroup
         _recheck = new RestartableTimer(RecheckMs, PushSliderValues);
         // One slider row is defined for each of the 30 slots, to match the fixed per-slot
         // properties.
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < MaxMembers; i++)
         {
             AddSliderRow(i);
         }
@@ -121,7 +121,7 @@ public class HaShadeGroup : HaGroup
     {
         // The loop always walks all 30 slots. Members past slot 30 are not shown. A member that is
         // not an HaShade leaves its slot empty, the same as a missing member.
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < MaxMembers; i++)
         {
             HaShade valve = i < members.Count ? members[i].Value as HaShade : null;
             _rowShade[i] = valve;

@@ -32,7 +32,7 @@ public class HaSwitchGroup : HaGroup
     /// This holds one on/off flag per row, indexed 0 to 29. The SwitchNValue getters read it
     /// directly.
     /// </summary>
-    private readonly bool[] _rowOn = new bool[30];
+    private readonly bool[] _rowOn = new bool[MaxMembers];
     /// <summary>
     /// This is the one-shot recheck that re-radiates the row Values after a successful row command.
     /// It is restarted, not queued, on each command.
@@ -54,7 +54,7 @@ public class HaSwitchGroup : HaGroup
 
         // A service call reports its result before HA necessarily reflects it; this one-shot
         // recheck re-pushes the row Values instead of waiting for the next update.
-        _recheck = new RestartableTimer(5000, PushRowValues);
+        _recheck = new RestartableTimer(HaSwitch.RecheckMs, PushRowValues);
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ public class HaSwitchGroup : HaGroup
     {
         // The bound of 30 has to match the length of _rowOn and the thirty property sets below.
         // Members beyond the thirtieth are not shown.
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < MaxMembers; i++)
         {
             // A member that is not an HaSwitch leaves its row blank and hidden, just like a
             // position past the end of the list. It still occupies that position, so the switches

@@ -776,15 +776,15 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 				}
 			}
 
-		Log.Info(states.Count + " entities in Home Assistant: " + Count(counts[1], "light", "lights") + ", " + Count(counts[2], "lock", "locks")
-			+ ", " + Count(counts[3], "garage door/gate", "garage doors/gates") + ", " + Count(counts[4], "shade", "shades")
-			+ ", " + Count(counts[5], "valve", "valves") + ", " + Count(counts[6], "switch", "switches")
-			+ ", " + Count(counts[13], "siren", "sirens") + ", " + Count(counts[7], "button/scene/script/automation", "buttons/scenes/scripts/automations") + ", " + Count(counts[9], "fan", "fans")
-			+ ", " + Count(counts[8], "climate device", "climate devices") + ", " + Count(counts[12], "humidifier", "humidifiers")
-			+ ", " + Count(counts[15], "water heater", "water heaters") + ", " + Count(counts[11], "vacuum", "vacuums")
-			+ ", " + Count(counts[14], "remote", "remotes") + ", " + Count(counts[16], "number", "numbers")
-			+ ", " + Count(counts[17], "select", "selects") + ", " + Count(counts[18], "to-do list", "to-do lists")
-			+ " and " + Count(counts[10], "sensor", "sensors")
+		Log.Info(states.Count + " entities in Home Assistant: " + Count(counts[(int)EntityType.Light], "light", "lights") + ", " + Count(counts[(int)EntityType.Lock], "lock", "locks")
+			+ ", " + Count(counts[(int)EntityType.GarageDoor], "garage door/gate", "garage doors/gates") + ", " + Count(counts[(int)EntityType.Shade], "shade", "shades")
+			+ ", " + Count(counts[(int)EntityType.Valve], "valve", "valves") + ", " + Count(counts[(int)EntityType.Switch], "switch", "switches")
+			+ ", " + Count(counts[(int)EntityType.Siren], "siren", "sirens") + ", " + Count(counts[(int)EntityType.Button], "button/scene/script/automation", "buttons/scenes/scripts/automations") + ", " + Count(counts[(int)EntityType.Fan], "fan", "fans")
+			+ ", " + Count(counts[(int)EntityType.Climate], "climate device", "climate devices") + ", " + Count(counts[(int)EntityType.Humidifier], "humidifier", "humidifiers")
+			+ ", " + Count(counts[(int)EntityType.WaterHeater], "water heater", "water heaters") + ", " + Count(counts[(int)EntityType.Vacuum], "vacuum", "vacuums")
+			+ ", " + Count(counts[(int)EntityType.Remote], "remote", "remotes") + ", " + Count(counts[(int)EntityType.Number], "number", "numbers")
+			+ ", " + Count(counts[(int)EntityType.Select], "select", "selects") + ", " + Count(counts[(int)EntityType.Todo], "to-do list", "to-do lists")
+			+ " and " + Count(counts[(int)EntityType.Sensor], "sensor", "sensors")
 			+ " are brought into Crestron Home" + (complete ? "" : " (Home Assistant still starting: missing devices are kept)"));
 
 		if (domains.Count > 0)
@@ -1242,8 +1242,8 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 				string savedSettings;
 				_savedGroupSettings.TryGetValue(item.Key, out savedSettings);
 				group.Settings = new GroupSettings(item.Key, kind, group.Name,
-					Flag(savedSettings, 0, true), Flag(savedSettings, 1, true),
-					Flag(savedSettings, 2, false), true, OnGroupSettingsChanged);
+					Flag(savedSettings, 0, GroupSettings.DefaultShowAll), Flag(savedSettings, 1, GroupSettings.DefaultShowInRoom),
+					Flag(savedSettings, 2, GroupSettings.DefaultShowInHome), true, OnGroupSettingsChanged);
 				group.SetVisibility(group.Settings.ShowAll,
 					group.Settings.ShowInRoom, group.Settings.ShowInHome);
 				_groups[item.Key] = group;
@@ -1318,8 +1318,8 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 			member.EntityId,
 			member.GroupKind,
 			savedValue ? saved.Key : "",
-			Flag(saved.Value, 0, true),
-			Flag(saved.Value, 1, false),
+			Flag(saved.Value, 0, MemberSettings.DefaultShowInRoom),
+			Flag(saved.Value, 1, MemberSettings.DefaultShowInHome),
 			savedValue,
 			OnMemberSettingsChanged);
 		member.ShowSettings(member.Settings);
@@ -1567,12 +1567,12 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 					UiPath(HaSensor.UiFileFor(state)), ExtensionLogger()), controllerId);
 			default:
 				var kind = HaLight.KindOf(state);
-				var min = state.MinKelvin.HasValue ? state.MinKelvin.Value : 2000L;
-				var max = state.MaxKelvin.HasValue ? state.MaxKelvin.Value : 6500L;
+				var min = state.MinKelvin.HasValue ? state.MinKelvin.Value : HaLight.DefaultMinKelvin;
+				var max = state.MaxKelvin.HasValue ? state.MaxKelvin.Value : HaLight.DefaultMaxKelvin;
 				if (max <= min)
 					{
-					min = 2000L;
-					max = 6500L;
+					min = HaLight.DefaultMinKelvin;
+					max = HaLight.DefaultMaxKelvin;
 					}
 
 				return new HaLight(controllerId, entityId, kind, min, max, state, fromHa, action);
@@ -1732,8 +1732,8 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 					}
 
 					var mode = HaLightKind.Switched;
-					long min = 2000L;
-					long max = 6500L;
+					long min = HaLight.DefaultMinKelvin;
+					long max = HaLight.DefaultMaxKelvin;
 					var name = parts[parts.Length - 1];
 					if (parts.Length >= 3)
 						{

@@ -43,7 +43,7 @@ namespace GalmeVia.Platform.HomeAssistant
                 (id, value) => NotifyPropertyChanged(id, value));
             // Five seconds after a successful command, the writable values are pushed again from
             // whatever state has arrived by then.
-            _recheck = new RestartableTimer(5000, PushRowValues);
+            _recheck = new RestartableTimer(HaFan.RecheckMs, PushRowValues);
             for (int i = 0; i < MaxMembers; i++)
                 AddRow(i);
 
@@ -105,7 +105,7 @@ namespace GalmeVia.Platform.HomeAssistant
             _writableIds.Add(p + "Percentage");
             // Every row declares all four step sets up front; PushRow shows at most one of them,
             // chosen by the fan's speed count.
-            for (int steps = 2; steps <= 5; steps++)
+            for (int steps = HaFan.MinSegments; steps <= HaFan.MaxSegments; steps++)
             {
                 _ui.AddOptions(p + "Speed" + steps, HaFan.SegmentOptions(steps), "0");
                 _ui.AddBool(p + "ShowSpeed" + steps, false);
@@ -118,7 +118,7 @@ namespace GalmeVia.Platform.HomeAssistant
                 v => RowCommand(row, fan => fan.SetOn(RuntimeUi.BoolArg(v))));
             _ui.AddSetter(p + "Percentage", DriverEntityValueType.Number,
                 v => RowCommand(row, fan => { fan.SetPercentage(RuntimeUi.NumberArg(v)); return true; }));
-            for (int steps = 2; steps <= 5; steps++)
+            for (int steps = HaFan.MinSegments; steps <= HaFan.MaxSegments; steps++)
                 _ui.AddSetter(p + "Speed" + steps, DriverEntityValueType.String, v =>
                     RowCommand(row, fan => fan.SetSegment(HaFan.SegmentArg(v))));
         }
@@ -143,7 +143,7 @@ namespace GalmeVia.Platform.HomeAssistant
             _ui.PushNumber(p + "Percentage", percentage);
             // An empty row shows neither slider nor steps, because fanSet is false.
             _ui.PushBool(p + "ShowSlider", fanSet && segments == 0);
-            for (int steps = 2; steps <= 5; steps++)
+            for (int steps = HaFan.MinSegments; steps <= HaFan.MaxSegments; steps++)
                 _ui.PushBool(p + "ShowSpeed" + steps, fanSet && segments == steps);
             // Only the visible step set gets a new value; the hidden ones keep their last one.
             if (fanSet && segments > 0)
