@@ -23,7 +23,7 @@ public sealed class EntryPoint : DriverAssemblyEntryPoint
         // The tracing wrapper is chosen once, at creation; changing Enabled later does not affect
         // controllers already made.
         return TracingDriverController.Enabled
-            ? (DriverController)new TracingDriverController(driverController)
+            ? new TracingDriverController(driverController)
             : driverController;
     }
 }

@@ -376,10 +376,9 @@ public class HaConnection
         {
             Log.Info("Connecting to " + url);
         }
-        var r = transport;
-        // The transport runs on a pool thread because Run blocks until the socket ends. gen and r
-        // are captured so that this thread only ever reports on its own generation
-        CrestronInvoke.BeginInvoke(delegate { RunTransport(gen, r, url); }, null);
+        // The transport runs on a pool thread because Run blocks until the socket ends. gen and
+        // transport are captured so that this thread only ever reports on its own generation
+        CrestronInvoke.BeginInvoke(delegate { RunTransport(gen, transport, url); }, null);
     }
 
     // Runs on its own thread: Run blocks through the whole WebSocket lifetime
@@ -940,8 +939,7 @@ public class HaConnection
             }
         }
         // The hint names the most likely fix, so a support call can be settled from the log
-        int scale = MinRetryMs;
-        string msg = reason + HintFor(reason) + ". Reconnecting in " + (wait / scale) + " s";
+        string msg = reason + HintFor(reason) + ". Reconnecting in " + (wait / 1000) + " s";
         // The first three failures are loud, after that only every 20th
         if (failures <= 3 || failures % 20 == 0)
         {

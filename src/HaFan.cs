@@ -73,9 +73,9 @@ public class HaFan : HaMemberDevice, IHasCapabilities
         _ui = new RuntimeUi(entityId, delegate(string id, CachedPropertyInstance p) { AddProperty(this, id, p); },
                             delegate(string id, DelegateCommandInstance c) { AddCommand(this, id, c); },
                             delegate(string id, DriverEntityValue v) { NotifyPropertyChanged(id, v); });
-        _sendTimer = new RestartableTimer(SendDelayMs, new Action(SendPending));
-        _heldTimer = new RestartableTimer(FeedbackHoldMs, new Action(ApplyHeldState));
-        _recheck = new RestartableTimer(RecheckMs, new Action(PushWritable));
+        _sendTimer = new RestartableTimer(SendDelayMs, SendPending);
+        _heldTimer = new RestartableTimer(FeedbackHoldMs, ApplyHeldState);
+        _recheck = new RestartableTimer(RecheckMs, PushWritable);
 
         // A fan created without a state gets null attributes, which builds it as having no speeds,
         // features or presets.

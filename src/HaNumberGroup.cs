@@ -88,13 +88,10 @@ public class HaNumberGroup : HaGroup
         // move.
         _writableIds.Add("number" + n + "On");                 // The page's switches and inputs
         _writableIds.Add("number" + n + "Percent");
-        // Copied to a local so each setter keeps its own row index rather than the loop's last
-        // value.
-        int row = i;
         _ui.AddSetter("number" + n + "On", DriverEntityValueType.Boolean,
-                      v => RowCommand(row, delegate(HaNumber number) { number.SetOn(RuntimeUi.BoolArg(v)); }));
+                      v => RowCommand(i, delegate(HaNumber number) { number.SetOn(RuntimeUi.BoolArg(v)); }));
         _ui.AddSetter("number" + n + "Percent", DriverEntityValueType.Number,
-                      v => RowCommand(row, delegate(HaNumber number) { number.SetPercent(RuntimeUi.NumberArg(v)); }));
+                      v => RowCommand(i, delegate(HaNumber number) { number.SetPercent(RuntimeUi.NumberArg(v)); }));
     }
 
     private void PushRow(int i)

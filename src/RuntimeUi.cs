@@ -110,8 +110,6 @@ public class RuntimeUi
             new Dictionary<string, DriverEntityParameterDefinition> { { "value", parameter } },
             null, null, new DriverEntityLocalizedString("Set " + propertyId));
 
-        Action<DriverEntityValue> act = action;
-        string owner = _owner;
         // Exceptions from the setter are logged, not rethrown, and the host is always told the
         // command finished, so one bad value cannot leave the host waiting.
         DelegateCommandInstance.ExecuteMethod execute = delegate(string id, object instance, IDictionary<string, DriverEntityValue> args,
@@ -123,17 +121,16 @@ public class RuntimeUi
                 // A call without a "value" argument does nothing and still reports completion.
                 if (args != null && args.TryGetValue("value", out value))
                 {
-                    act(value);
+                    action(value);
                 }
             }
             catch (Exception e)
             {
-                Log.Error(owner + ": " + id + " FAILED: " + e.Message);
+                Log.Error(_owner + ": " + id + " FAILED: " + e.Message);
             }
             // The result is the same whether or not the action threw; failures show only in the
             // log.
             if (done != null) { done(new DriverEntityCommandResult(false)); }
-            return;
         };
         // The parameter ID list has to match the "value" key in the definition above, or the
         // argument is not handed through.
@@ -148,15 +145,12 @@ public class RuntimeUi
         DriverEntityCommandDefinition definition = new DriverEntityCommandDefinition(
             new Dictionary<string, DriverEntityParameterDefinition>(), null, null, new DriverEntityLocalizedString(commandId));
 
-        Action act = action;
-        string owner = _owner;
         DelegateCommandInstance.ExecuteMethod execute = delegate(string id, object instance, IDictionary<string, DriverEntityValue> args,
             EntityTypeLookup lookup, Action<DriverEntityCommandResult> done)
         {
-            try { act(); }
-            catch (Exception e) { Log.Error(owner + ": " + id + " FAILED: " + e.Message); }
+            try { action(); }
+            catch (Exception e) { Log.Error(_owner + ": " + id + " FAILED: " + e.Message); }
             if (done != null) { done(new DriverEntityCommandResult(false)); }
-            return;
         };
         _addCommand(commandId, new DelegateCommandInstance(commandId, definition, new DriverEntityCommandMetadata(false, false), execute, new string[0]));
     }
@@ -168,22 +162,19 @@ public class RuntimeUi
         DriverEntityCommandDefinition definition = new DriverEntityCommandDefinition(
             parameters ?? new Dictionary<string, DriverEntityParameterDefinition>(), null, null, new DriverEntityLocalizedString(name));
 
-        Action<IDictionary<string, DriverEntityValue>> act = action;
-        string owner = _owner;
         DelegateCommandInstance.ExecuteMethod execute = delegate(string id, object instance, IDictionary<string, DriverEntityValue> args,
             EntityTypeLookup lookup, Action<DriverEntityCommandResult> done)
         {
             try
             {
-                Log.Debug("CH -> " + owner + ": action " + id);
-                act(args);
+                Log.Debug("CH -> " + _owner + ": action " + id);
+                action(args);
             }
             catch (Exception e)
             {
-                Log.Error(owner + ": " + id + " FAILED: " + e.Message);
+                Log.Error(_owner + ": " + id + " FAILED: " + e.Message);
             }
             if (done != null) { done(new DriverEntityCommandResult(false)); }
-            return;
         };
 
         string[] ids = parameters != null ? new List<string>(parameters.Keys).ToArray() : new string[0];
@@ -245,7 +236,6 @@ public class RuntimeUi
         // A copy is taken so later changes to the caller's list do not alter what the action
         // accepts.
         List<KeyValuePair<string, string>> known = new List<KeyValuePair<string, string>>(options);
-        string owner = _owner;
         AddAction(commandId, name, parameters, delegate(IDictionary<string, DriverEntityValue> args)
         {
             DriverEntityValue value;
@@ -257,7 +247,7 @@ public class RuntimeUi
             {
                 List<string> labels = new List<string>();
                 foreach (KeyValuePair<string, string> option in known) { labels.Add(option.Value); }
-                Log.Error(owner + ": " + name + " \"" + text + "\" is not one of: " + string.Join(", ", labels.ToArray()));
+                Log.Error(_owner + ": " + name + " \"" + text + "\" is not one of: " + string.Join(", ", labels.ToArray()));
                 return;
             }
             send(chosen);
@@ -377,7 +367,7 @@ public class RuntimeUi
         CachedPropertyInstance property = new CachedPropertyInstance(
             new DriverEntityPropertyDefinition(new DriverEntityLocalizedString(id), null, type, null, null, null, null),
             new DriverEntityPropertyMetadata(false, true, false));
-        property.Value = new DriverEntityValue?(initial);
+        property.Value = initial;
 
         _addProperty(id, property);
         // Adding the same ID again replaces the cached instance and its change key, so the next
@@ -406,7 +396,7 @@ public class RuntimeUi
                 return false;
             }
             _last[id] = key;
-            property.Value = new DriverEntityValue?(value);
+            property.Value = value;
         }
 
         // The notify call is made outside the lock so a slow host does not hold up other pushes;

@@ -43,7 +43,7 @@ public class TileUiDefinition
         _baseXml = Shared(uiDefinitionPath, read.HasValue ? read.Value.GetValue<string>() : null);
 
         _property = new CachedPropertyInstance(file.Definition, file.Metadata);
-        _property.Value = new DriverEntityValue?(new DriverEntityValue(_baseXml));
+        _property.Value = new DriverEntityValue(_baseXml);
 
         // Without the attribute, a tile counts as shown on the room page and not on the home page;
         // these starting flags decide whether the first Update has anything to do.
@@ -91,7 +91,7 @@ public class TileUiDefinition
             _inRoom = inRoom;
             _inHome = inHome;
             // The property holds the XML now in use.
-            _property.Value = new DriverEntityValue?(new DriverEntityValue(changed));
+            _property.Value = new DriverEntityValue(changed);
             return changed;
         }
         catch (Exception e)

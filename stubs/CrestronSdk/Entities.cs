@@ -54,8 +54,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
                     string id = attribute == null ? null : EntityIds.MemberId(attribute.Id, property.Name);
                     if (id == null || !property.CanRead || _properties.ContainsKey(id))
                         continue;
-                    PropertyInfo read = property;
-                    _properties[id] = () => EntityValues.ToValue(read.GetValue(instance, null));
+                    _properties[id] = () => EntityValues.ToValue(property.GetValue(instance, null));
                 }
                 foreach (MethodInfo method in type.GetMethods(flags))
                 {

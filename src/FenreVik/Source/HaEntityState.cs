@@ -237,7 +237,7 @@ namespace FenreVik.Source
             {
                 // A null nullable appends nothing. With only a maximum of 6500, this prints ",
                 // range -6500 K".
-                sb.Append(", range ").Append((object)MinKelvin).Append("-").Append((object)MaxKelvin).Append(" K");
+                sb.Append(", range ").Append(MinKelvin).Append("-").Append(MaxKelvin).Append(" K");
             }
 
             return sb.ToString();

@@ -112,15 +112,13 @@ namespace GalmeVia.Platform.HomeAssistant
                 _writableIds.Add(p + "Speed" + steps);
             }
 
-            // Copied so each setter lambda keeps its own row index rather than the loop variable.
-            int row = i;
             _ui.AddSetter(p + "On", DriverEntityValueType.Boolean,
-                v => RowCommand(row, fan => fan.SetOn(RuntimeUi.BoolArg(v))));
+                v => RowCommand(i, fan => fan.SetOn(RuntimeUi.BoolArg(v))));
             _ui.AddSetter(p + "Percentage", DriverEntityValueType.Number,
-                v => RowCommand(row, fan => { fan.SetPercentage(RuntimeUi.NumberArg(v)); return true; }));
+                v => RowCommand(i, fan => { fan.SetPercentage(RuntimeUi.NumberArg(v)); return true; }));
             for (int steps = HaFan.MinSegments; steps <= HaFan.MaxSegments; steps++)
                 _ui.AddSetter(p + "Speed" + steps, DriverEntityValueType.String, v =>
-                    RowCommand(row, fan => fan.SetSegment(HaFan.SegmentArg(v))));
+                    RowCommand(i, fan => fan.SetSegment(HaFan.SegmentArg(v))));
         }
 
         private void PushRow(int i)
