@@ -40,8 +40,8 @@ public class HaButtonGroup : HaGroup
             var entry = i < members.Count ? members[i] : default(KeyValuePair<string, IGroupMember>);
             // Only HaButton members fill a row. Any other member type in a slot leaves that row
             // blank instead of failing.
-            var li = entry.Value as HaButton;
-            if (li != null) SetRow(i, li.EntityId, entry.Key, li.Status);
+            var button = entry.Value as HaButton;
+            if (button != null) SetRow(i, button.EntityId, entry.Key, button.Status);
             else SetRow(i, "", "", "");
         }
     }
@@ -49,13 +49,13 @@ public class HaButtonGroup : HaGroup
     /// <summary>Refreshes the member's row with its current status.</summary>
     protected override void UpdateMember(IGroupMember member)
     {
-        var li = member as HaButton;
+        var button = member as HaButton;
         // The row lookup runs even when the cast failed; the null check on the next line covers
         // that case.
         int i = RowOf(member);
         // The stored name is reused because an update only carries new status. A negative row
         // means the member holds no slot (for example, past row thirty), so nothing is written.
-        if (li != null && i >= 0) SetRow(i, li.EntityId, RowName[i], li.Status);
+        if (button != null && i >= 0) SetRow(i, button.EntityId, RowName[i], button.Status);
     }
 
     private void SetRow(int i, string entityId, string name, string status)

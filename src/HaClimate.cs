@@ -351,15 +351,15 @@ public class HaClimate : HaMemberDevice, IHasCapabilities
         // A band is low and high with no single target; a target wins over a band if both are
         // present.
         bool band = active && low.HasValue && high.HasValue && !target.HasValue;
-        bool pair = active && !band && target.HasValue;
+        bool singleTarget = active && !band && target.HasValue;
 
         // A band (low and high, no single target) enables Heat and Cool; a single target
         // enables the dial of its mode, or Auto for any mode other than heat and cool.
-        bool heating = band || (pair && mode == "heat");
-        bool cooling = band || (pair && mode == "cool");
+        bool heating = band || (singleTarget && mode == "heat");
+        bool cooling = band || (singleTarget && mode == "cool");
         // Any other active mode with a single target, such as auto, dry or heat_cool, drives the
         // Auto dial.
-        bool auto = pair && mode != "heat" && mode != "cool";
+        bool auto = singleTarget && mode != "heat" && mode != "cool";
         _ui.PushBool("heatModeEnabled", heating);
         _ui.PushBool("coolModeEnabled", cooling);
         _ui.PushBool("autoModeEnabled", auto);

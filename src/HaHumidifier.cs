@@ -212,12 +212,12 @@ public class HaHumidifier : HaMemberDevice, IHasCapabilities
 
         // Off while it is off; humidifying, drying or on while it is on.
         _ui.PushText("powerStatus", StateOf(state));
-        double? target_ = HaAttributes.NumberOf(attrs, "humidity");
+        double? targetHumidity = HaAttributes.NumberOf(attrs, "humidity");
         // The target is rounded and clamped to the slider range; 47.6 with range 50 to 80 shows as
         // 50.
-        if (target && target_.HasValue)
+        if (target && targetHumidity.HasValue)
             _ui.PushNumber("targetHumidity",
-                Math.Max(_minHumidity, Math.Min(_maxHumidity, Math.Round(target_.Value))));
+                Math.Max(_minHumidity, Math.Min(_maxHumidity, Math.Round(targetHumidity.Value))));
 
         double? current = HaAttributes.NumberOf(attrs, "current_humidity");
         _ui.PushText("currentHumidity", current.HasValue ? Percent(current.Value) : "");
@@ -306,19 +306,19 @@ public class HaHumidifier : HaMemberDevice, IHasCapabilities
 
     private static string StatusOf(HaEntityState state)
     {
-        string device = state?.State;
-        if (device == null)
+        string value = state?.State;
+        if (value == null)
             return "";
         // States other than on or off, such as unavailable, are shown by their label without
         // humidity.
-        if (device != "on" && device != "off")
-            return HaAttributes.Label(device);
+        if (value != "on" && value != "off")
+            return HaAttributes.Label(value);
 
         JObject attrs = state.Attributes;
         double? current = HaAttributes.NumberOf(attrs, "current_humidity");
         string now = current.HasValue ? " · now " + Percent(current.Value) : "";
 
-        if (device == "off")
+        if (value == "off")
             return "Off" + now;
 
         double? target = HaAttributes.NumberOf(attrs, "humidity");
@@ -334,13 +334,13 @@ public class HaHumidifier : HaMemberDevice, IHasCapabilities
 
     private static string StateOf(HaEntityState state)
     {
-        string device = state?.State;
-        if (device == null)
+        string value = state?.State;
+        if (value == null)
             return "";
-        if (device == "off")
+        if (value == "off")
             return "Off";
-        if (device != "on")
-            return HaAttributes.Label(device);
+        if (value != "on")
+            return HaAttributes.Label(value);
 
         string action = HaAttributes.TextOf(state.Attributes, "action");
         return action == "humidifying" ? "Humidifying"

@@ -140,7 +140,7 @@ public class HaSensor : HaMemberDevice, IHasCapabilities
         AddSensor("signal_strength", "Signal", "icWifiRegular");
 
         AddSensor("timestamp", "Time", "icTimeRegular");
-        AddSensor(DateDomain, "Date", "icCalendar");
+        AddSensor("date", "Date", "icCalendar");
         AddSensor("duration", "Duration", "icTimer");
 
         AddBinary("door", "Door", "Open", "Closed", "Opened", "Closed", "icDoorOpen", "icDoorClosed");
@@ -735,10 +735,10 @@ public class HaSensor : HaMemberDevice, IHasCapabilities
 
             case Flavour.Weather:
                 // The condition, and the temperature beside it when HA has one to give.
-                var weather = HaAttributes.NumberOf(state.Attributes, "temperature");
+                var temperature = HaAttributes.NumberOf(state.Attributes, "temperature");
                 // The condition "partlycloudy" has no separator to turn into a space, so it is
                 // worded here; "clear-night" reads as "Clear night".
-                return (s == "partlycloudy" ? "Partly cloudy" : TextValue(s)) + (weather != null ? " · " + Number(weather.Value, HaAttributes.TextOf(state.Attributes, "temperature_unit") ?? "") : "");
+                return (s == "partlycloudy" ? "Partly cloudy" : TextValue(s)) + (temperature != null ? " · " + Number(temperature.Value, HaAttributes.TextOf(state.Attributes, "temperature_unit") ?? "") : "");
 
             case Flavour.Text:
                 // A password field never shows its text, only a fixed mask of six dots.

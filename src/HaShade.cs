@@ -225,14 +225,14 @@ public class HaShade : HaMemberDevice, IHasCapabilities
         }
         // Clamps to 0..100 before rounding, so 150.4 sends 100 and -3 sends 0, and a fraction like
         // 42.5 rounds to even (42).
-        int percent0 = (int)Math.Round(Math.Max(0, Math.Min(100, percent)));
-        Log.Debug($"CH -> {EntityId}: position {percent0} pct");
+        int position = (int)Math.Round(Math.Max(0, Math.Min(100, percent)));
+        Log.Debug($"CH -> {EntityId}: position {position} pct");
         lock (_lock)
         {
             // A newer entry overwrites the pending value rather than queuing, so only the latest
             // position reaches Home Assistant once the send timer fires.
-            _pending = percent0;
-            _position = percent0;
+            _pending = position;
+            _position = position;
             // Holds HA feedback so a state still carrying the old position cannot pull the slider
             // back before this entry is sent.
             _holdUntil = DateTime.UtcNow.AddMilliseconds(FeedbackHoldMs);
@@ -280,7 +280,7 @@ public class HaShade : HaMemberDevice, IHasCapabilities
         // StatusOf runs first because the tile icon below is derived from the new status.
         bool changed = SetStatus(StatusOf(state));
         SetTileIcon(TileIconOf(Status));
-        NoteEndState(state, fromHa, "open", ClosedEvent, OpenedEvent, ClosedEvent);
+        NoteEndState(state, fromHa, "open", "closed", OpenedEvent, ClosedEvent);
         bool canStop = CanStopOf(state);
         if (CanStop != canStop)
         {
@@ -481,7 +481,7 @@ public class HaShade : HaMemberDevice, IHasCapabilities
     static bool CanStopOf(HaEntityState state) =>
         state?.SupportedFeatures is long supported ? (supported & FeatureStop) != 0 : true;
 
-    static string StatusOf(HaEntityState state) => StatusText(state, ClosedEvent, "open", "opening", "closing");
+    static string StatusOf(HaEntityState state) => StatusText(state, "closed", "open", "opening", "closing");
 
     // Only this list is repushed to put the page back.
     static readonly string[] WritableIds = { "position", "isOpen" };

@@ -123,13 +123,13 @@ public class HaShadeGroup : HaGroup
         // not an HaShade leaves its slot empty, the same as a missing member.
         for (int i = 0; i < MaxMembers; i++)
         {
-            HaShade valve = i < members.Count ? members[i].Value as HaShade : null;
-            _rowShade[i] = valve;
-            if (valve != null)
+            HaShade shade = i < members.Count ? members[i].Value as HaShade : null;
+            _rowShade[i] = shade;
+            if (shade != null)
             {
                 // The row name comes from the membership key, not from the entity.
-                SetRow(i, valve.EntityId, members[i].Key, valve.Status,
-                    valve.CanStop, valve.IsSprinklerValve);
+                SetRow(i, shade.EntityId, members[i].Key, shade.Status,
+                    shade.CanStop, shade.IsSprinklerValve);
             }
             else
             {
@@ -150,15 +150,15 @@ public class HaShadeGroup : HaGroup
     /// </summary>
     protected override void UpdateMember(IGroupMember member)
     {
-        HaShade valve = member as HaShade;
+        HaShade shade = member as HaShade;
         // RowOf gives a negative index for a member that has no row; such an update, or one from a
         // non-HaShade member, is ignored.
         int i = RowOf(member);
-        if (valve != null && i >= 0)
+        if (shade != null && i >= 0)
         {
             // The existing row name is kept, because only the membership key supplies it.
-            SetRow(i, valve.EntityId, RowName[i], valve.Status,
-                valve.CanStop, valve.IsSprinklerValve);
+            SetRow(i, shade.EntityId, RowName[i], shade.Status,
+                shade.CanStop, shade.IsSprinklerValve);
             PushSliderRow(i);
             UpdateSummary();
         }
@@ -172,7 +172,7 @@ public class HaShadeGroup : HaGroup
     private void SetRow(int i, string entityId, string name, string status, bool canStop,bool water)
     {
         // Each property notifies alone, and each only on an actual change.
-        bool visible = RowVisible(i);
+        bool wasVisible = RowVisible(i);
         string formerLabel = RowLabel(i);
 
         bool formerCanStop = _rowCanStop[i];
@@ -189,7 +189,7 @@ public class HaShadeGroup : HaGroup
             new DriverEntityValue(RowLabel(i)));
         // Visibility is derived from the entity id being non-empty, so entityId must not be null.
         // SetRows passes "" for a cleared slot to hide its row.
-        if ((entityId.Length > 0) != visible) NotifyPropertyChanged("shade" + slot + "Visible",
+        if ((entityId.Length > 0) != wasVisible) NotifyPropertyChanged("shade" + slot + "Visible",
             new DriverEntityValue(entityId.Length > 0));
         if (canStop != formerCanStop) NotifyPropertyChanged("shade" + slot + "CanStop",
             new DriverEntityValue(canStop));

@@ -90,12 +90,12 @@ public class HaSwitchGroup : HaGroup
             // A member that is not an HaSwitch leaves its row blank and hidden, just like a
             // position past the end of the list. It still occupies that position, so the switches
             // after it keep their indexes.
-            HaSwitch row = i < members.Count ? members[i].Value as HaSwitch : null;
-            if (row != null)
+            HaSwitch switchItem = i < members.Count ? members[i].Value as HaSwitch : null;
+            if (switchItem != null)
             {
                 // The row's display name is the member's key in the list, not a value taken from
                 // the switch.
-                SetRow(i, row.EntityId, members[i].Key, row.Status, row.IsOn);
+                SetRow(i, switchItem.EntityId, members[i].Key, switchItem.Status, switchItem.IsOn);
             }
             else
             {

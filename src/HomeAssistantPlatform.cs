@@ -386,11 +386,11 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 					null);
 				}
 
-			var host2 = _host;
+			var startHost = _host;
 			var port = _port;
-			var token2 = _token;
+			var startToken = _token;
 			var key = _licenseKey;
-			CrestronInvoke.BeginInvoke(_ => StartPlatform(host2, port, token2, key));
+			CrestronInvoke.BeginInvoke(_ => StartPlatform(startHost, port, startToken, key));
 		}
 
 		if (action == DataDrivenConfigurationController.ApplyConfigurationAction.ResetToDefaults)
@@ -1086,10 +1086,10 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 
 					_entities[controllerId] = device;
 					var member = device as IGroupMember;
-					var connectedDevice = device as HaLock;
+					var lockDevice = device as HaLock;
 					ChildSettings settings = null;
 					if (member != null) settings = member.Settings;
-					else if (connectedDevice != null) settings = connectedDevice.Settings;
+					else if (lockDevice != null) settings = lockDevice.Settings;
 
 					added.Add(new ConfigurableDriverEntity(controllerId, device, settings));
 					_devices[controllerId] = NewDevice(state.FriendlyName, device);
@@ -1124,8 +1124,8 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 					ScheduleSave();
 					}
 
-				var memberBattery = device as HaLock;
-				if (memberBattery != null && memberBattery.TakeKindChanged()) ScheduleSave();
+				var haLock = device as HaLock;
+				if (haLock != null && haLock.TakeKindChanged()) ScheduleSave();
 				}
 
 			if (complete)
@@ -1211,24 +1211,24 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 		foreach (var controllerId in ids)
 			{
 			// devices without a group stay out of groups
-			var holder = _entities[controllerId] as IGroupMember;
-			if (holder == null || holder.Settings == null || holder.Settings.Group.Length == 0)
+			var member = _entities[controllerId] as IGroupMember;
+			if (member == null || member.Settings == null || member.Settings.Group.Length == 0)
 				{
 				continue;
 				}
 
-			var groupId = ToGroupControllerId(holder.GroupKind, holder.Settings.Group);
+			var groupId = ToGroupControllerId(member.GroupKind, member.Settings.Group);
 			List<KeyValuePair<string, IGroupMember>> members;
 			if (!wanted.TryGetValue(groupId, out members))
 				{
 				members = new List<KeyValuePair<string, IGroupMember>>();
 				wanted[groupId] = members;
-				wantedGroup[groupId] = holder.Settings.Group;
-				wantedKind[groupId] = holder.GroupKind;
+				wantedGroup[groupId] = member.Settings.Group;
+				wantedKind[groupId] = member.GroupKind;
 				}
 
 			members.Add(new KeyValuePair<string, IGroupMember>(
-				_devices[controllerId].Name, holder));
+				_devices[controllerId].Name, member));
 			}
 
 		var changed = false;
@@ -1311,16 +1311,16 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 	private HaDevice WithSettings(HaMemberDevice member, string controllerId)
 	{
 		KeyValuePair<string, string> saved;
-		var savedValue = _savedMemberSettings.TryGetValue(member.EntityId, out saved);
+		var hasSaved = _savedMemberSettings.TryGetValue(member.EntityId, out saved);
 
 		member.Settings = new MemberSettings(
 			controllerId,
 			member.EntityId,
 			member.GroupKind,
-			savedValue ? saved.Key : "",
+			hasSaved ? saved.Key : "",
 			Flag(saved.Value, 0, MemberSettings.DefaultShowInRoom),
 			Flag(saved.Value, 1, MemberSettings.DefaultShowInHome),
-			savedValue,
+			hasSaved,
 			OnMemberSettingsChanged);
 		member.ShowSettings(member.Settings);
 		member.Changed = OnMemberChanged;
@@ -1415,14 +1415,14 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 				{
 				var used = new List<string>();
 				var unused = new List<string>();
-				var set_up = 0;
+				var neverSetUp = 0;
 				foreach (var item in _entities.Values)
 					{
 					var member = item as IGroupMember;
 					if (member == null || member.Settings == null) continue;
 					if (!member.Settings.SeenByCh && !member.Settings.Configured)
 						{
-						set_up++;
+						neverSetUp++;
 						continue;
 						}
 
@@ -1436,7 +1436,7 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 					+ (used.Count == 0 ? "none" : JoinCapped(used, 20))
 					+ (unused.Count == 0 ? "; every device in use has its settings; "
 						: "; no settings for " + JoinCapped(unused, 20) + "; ")
-					+ set_up + " never set up");
+					+ neverSetUp + " never set up");
 
 				var changed = false;
 				foreach (var item in _entities.Values)
@@ -1502,12 +1502,12 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 			{
 			case EntityType.Lock:
 				var saved = state.DeviceClass ?? "";
-				var savedBattery = fromHa ? _batteryLocks.ContainsValue(entityId) || HaLock.HasOwnBattery(state)
+				var hasBattery = fromHa ? _batteryLocks.ContainsValue(entityId) || HaLock.HasOwnBattery(state)
 					: saved.StartsWith("LockBattery".ToLowerInvariant());
 				var open = fromHa ? HaLock.CanOpen(state)
 					: saved.EndsWith("Open".ToLowerInvariant());
 
-				return new HaLock(controllerId, entityId, state, savedBattery, open, action);
+				return new HaLock(controllerId, entityId, state, hasBattery, open, action);
 			case EntityType.GarageDoor:
 				return new HaGarageDoor(controllerId, entityId, state, action);
 			case EntityType.Shade:
@@ -1649,8 +1649,8 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 		for (var i = 0; i < lower.Length; i++)
 			{
 			var ch = lower[i];
-			var wallSafe = (ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9');
-			id.Append(wallSafe ? ch : '_');
+			var allowed = (ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9');
+			id.Append(allowed ? ch : '_');
 			}
 
 			return id.ToString();
@@ -1846,7 +1846,7 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 			try
 				{
 				if (!Directory.Exists(NvramDir)) Directory.CreateDirectory(NvramDir);
-				var text = new StringBuilder();
+				var devices = new StringBuilder();
 				var capabilities = new StringBuilder();
 				foreach (var item in _entities)
 					{
@@ -1855,15 +1855,15 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 					var light = device as HaLight;
 					var min = light != null ? light.MinKelvin : 0L;
 					var max = light != null ? light.MaxKelvin : 0L;
-					var member = "";
-					var member2 = device as IGroupMember;
-					if (member2 != null && member2.Settings != null && member2.Settings.Configured)
+					var memberColumns = "";
+					var member = device as IGroupMember;
+					if (member != null && member.Settings != null && member.Settings.Configured)
 						{
-						member = member2.Settings.SavedText.Replace('\t', ' ')
-							+ "\t" + Flags(member2.Settings.ShowInRoom, member2.Settings.ShowInHome) + "\t";
+						memberColumns = member.Settings.SavedText.Replace('\t', ' ')
+							+ "\t" + Flags(member.Settings.ShowInRoom, member.Settings.ShowInHome) + "\t";
 						}
 
-					text.AppendLine(device.EntityId + "\t" + device.SavedKind + "\t" + min + "\t" + max + "\t" + member + name);
+					devices.AppendLine(device.EntityId + "\t" + device.SavedKind + "\t" + min + "\t" + max + "\t" + memberColumns + name);
 					var holder = device as IHasCapabilities;
 					if (holder != null && holder.Capabilities != null)
 						{
@@ -1882,7 +1882,7 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 				// Written only when the content changed, so the flash is not rewritten for
 				// nothing.
 				var written = 0;
-				if (WriteIfChanged(NvramFilePath(DeviceFileSuffix), text.ToString())) written++;
+				if (WriteIfChanged(NvramFilePath(DeviceFileSuffix), devices.ToString())) written++;
 				if (WriteIfChanged(NvramFilePath(CapabilitiesFileSuffix), capabilities.ToString())) written++;
 				if (WriteIfChanged(NvramFilePath(GroupFileSuffix), groups.ToString())) written++;
 				Log.Debug("Saved lists: " + (written == 0 ? "unchanged, nothing written"

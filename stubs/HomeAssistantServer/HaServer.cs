@@ -323,11 +323,11 @@ public sealed class HaServer
             int i = _states.FindIndex(s => (string)s["entity_id"] == entityId);
             JObject old = i >= 0 ? _states[i] : null;
             JObject context = Context();
-            JObject now = null;
+            JObject newState = null;
             if (state != null)
             {
                 string time = Now();
-                now = new JObject
+                newState = new JObject
                 {
                     ["entity_id"] = entityId,
                     ["state"] = state,
@@ -336,8 +336,8 @@ public sealed class HaServer
                     ["last_updated"] = time,
                     ["context"] = context.DeepClone(),
                 };
-                if (i >= 0) _states[i] = now;
-                else _states.Add(now);
+                if (i >= 0) _states[i] = newState;
+                else _states.Add(newState);
             }
             else if (i >= 0)
             {
@@ -354,7 +354,7 @@ public sealed class HaServer
                     {
                         ["entity_id"] = entityId,
                         ["old_state"] = old != null ? old.DeepClone() : null,
-                        ["new_state"] = now != null ? now.DeepClone() : null,
+                        ["new_state"] = newState != null ? newState.DeepClone() : null,
                     },
                     ["origin"] = "LOCAL",
                     ["time_fired"] = Now(),

@@ -129,10 +129,10 @@ namespace GalmeVia.Platform.HomeAssistant
             bool fanSet = fan != null;
             bool on = fanSet && fan.IsOn;
             double percentage = fanSet ? fan.Percentage : 0;
-            int count = fanSet ? fan.SpeedCount : 0;
+            int speedCount = fanSet ? fan.SpeedCount : 0;
             // Zero segments means a continuous speed, shown as the slider; two to five picks the
             // matching step set.
-            int segments = HaFan.SegmentsFor(count);
+            int segments = HaFan.SegmentsFor(speedCount);
 
             RowStatusText[i] = fanSet ? fan.Status ?? "" : "";
             _ui.PushText(p + "Label", RowName[i]);
@@ -145,7 +145,7 @@ namespace GalmeVia.Platform.HomeAssistant
                 _ui.PushBool(p + "ShowSpeed" + steps, fanSet && segments == steps);
             // Only the visible step set gets a new value; the hidden ones keep their last one.
             if (fanSet && segments > 0)
-                _ui.PushText(p + "Speed" + segments, HaFan.SegmentOf(on, percentage, count).ToString(CultureInfo.InvariantCulture));
+                _ui.PushText(p + "Speed" + segments, HaFan.SegmentOf(on, percentage, speedCount).ToString(CultureInfo.InvariantCulture));
         }
 
         // On a failed send, re-push the writable values from the last real state; on success, re-check later.
