@@ -622,7 +622,7 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 		// cover and valve share services: valve.close_valve, valve.open_valve
 		if (domain == "valve")
 			{
-			return service.Replace("_cover", "_" + "valve");
+			return service.Replace("_cover", "_valve");
 			}
 
 		return service;
@@ -1503,9 +1503,9 @@ public class HomeAssistantPlatform : ReflectedAttributeDriverEntity
 			case EntityType.Lock:
 				var saved = state.DeviceClass ?? "";
 				var hasBattery = fromHa ? _batteryLocks.ContainsValue(entityId) || HaLock.HasOwnBattery(state)
-					: saved.StartsWith("LockBattery".ToLowerInvariant());
+					: saved.StartsWith(HaLock.SavedKindBattery.ToLowerInvariant());
 				var open = fromHa ? HaLock.CanOpen(state)
-					: saved.EndsWith("Open".ToLowerInvariant());
+					: saved.EndsWith(HaLock.SavedKindOpenSuffix.ToLowerInvariant());
 
 				return new HaLock(controllerId, entityId, state, hasBattery, open, action);
 			case EntityType.GarageDoor:
